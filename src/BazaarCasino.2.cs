@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using HG;
 using RoR2;
 using System;
 using System.Collections;
@@ -19,7 +18,7 @@ public class TableSnapshot
     public TableSeatState[] seats = Array.Empty<TableSeatState>();
     public int[] dealer = Array.Empty<int>();
     public int kind;
-    public int phase;
+    public TablePhase phase;
     public int round;
     public int revision;
     /// <summary>
@@ -73,7 +72,7 @@ public static class TableSnapshots
     public static TableSnapshot Blackjack(SharedBlackjack table) => new()
     {
         kind = (int)TableKind.Blackjack,
-        phase = (int)table.phase,
+        phase = table.phase,
         round = table.round,
         turn = table.turn,
         seats = Seats(table.seats),
@@ -82,7 +81,7 @@ public static class TableSnapshots
     public static TableSnapshot Roulette(SharedRoulette table) => new()
     {
         kind = (int)TableKind.Roulette,
-        phase = (int)table.phase,
+        phase = table.phase,
         round = table.round,
         spinSeed = table.seed,
         number = table.number,

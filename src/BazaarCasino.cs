@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.Networking;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -448,8 +447,8 @@ public sealed class CrabRun {
         // Dig-out and dig-in each take a third of the rest, capped at 0.25 s; a 0.6 s rest digs
         // for 0.2 s each way.
         double dig=Math.Min(.25,duration/3),remaining=duration-t;
-        var phase=t<dig?CrabMotionPhase.DigOut:remaining<dig?CrabMotionPhase.DigIn:CrabMotionPhase.Pause;
-        // Burrow rises to 1 during dig-out, holds at 1, then falls back to 0 as the rest ends.
+        var phase=t<dig?CrabMotionPhase.DigIn:remaining<dig?CrabMotionPhase.DigOut:CrabMotionPhase.Buried;
+        // Burrow rises to 1 during dig-in, holds at 1, then falls back to 0 during dig-out.
         return new CrabMotion{position=(segment+1)*Length/7,phase=phase,progress=phase==CrabMotionPhase.DigOut?1-remaining/dig:phase==CrabMotionPhase.DigIn?t/dig:0,burrow=(float)Math.Min(1,Math.Min(t/dig,remaining/dig))};
       }
       t-=duration;

@@ -346,9 +346,9 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         if (request.requestId <= session.lastRequest) error = "Duplicate request ignored.";
         else {
             session.lastRequest = request.requestId;
-            // The cooldown applies only to real actions. ActionKind.None always gets through and
+            // The cooldown applies only to real actions. ActionKind.State always gets through and
             // works as a state refresh.
-            if (request.action != ActionKind.None && Time.unscaledTime < session.nextAction) error = "Please wait for the current action.";
+            if (request.action != ActionKind.State && Time.unscaledTime < session.nextAction) error = "Please wait for the current action.";
             else if (request.action > ActionKind.RaceBet) error = "Unknown action.";
             else if (request.action == ActionKind.RaceBet) {
                 state.raceReply = true; error = ProcessRace(master, request); state.raceState = MakeRaceSnapshot(); state.message = error ?? "Race wager updated."; session.nextAction = Time.unscaledTime + 0.15f;
@@ -358,7 +358,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
                 error = ProcessTable(master, request); state.message = error ?? "Table updated.";
                 if (worldTables.TryGetValue((TableKind)request.table, out var changed)) state.tableState = MakeSnapshot((TableKind)request.table, changed);
                 session.nextAction = Time.unscaledTime + 0.12f;
-            } else if (request.action != ActionKind.None && request.action != ActionKind.Sell && HasTableStake(request.masterId)) error = "Finish or cancel your shared table wager first.";
+            } else if (request.action != ActionKind.State && request.action != ActionKind.Sell && HasTableStake(request.masterId)) error = "Finish or cancel your shared table wager first.";
             else if (request.action == ActionKind.CaseRedeem) { error = RedeemCase(master, session, state, request); session.nextAction = Time.unscaledTime + 0.15f; }
             else {
                 var slotError = request.action == ActionKind.Slots ? ValidateSlotMachine(master.GetBody(), request.number) : null;
@@ -375,7 +375,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
                     if (!def || !master.inventory || price <= 0 || master.inventory.GetItemCountPermanent(def.itemIndex) < 1) error = "This item cannot be sold.";
                     else if ((ulong)master.money + (ulong)price > uint.MaxValue) error = "Gold wallet is full.";
                     else { master.inventory.GiveItemPermanent(def.itemIndex, -1); state.game = 4; Credit(master, price); state.message = "Sold 1 " + Language.GetString(def.nameToken) + " for " + price + " gold."; session.nextAction = Time.unscaledTime + 0.2f; }
-                } else if (request.action != ActionKind.None) {
+                } else if (request.action != ActionKind.State) {
                     int staked = request.wager;
                     // Valid checks the stake against the wallet, so the uint subtraction below
                     // cannot underflow.
@@ -1214,7 +1214,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         // Snapshots from another stage are ignored. A sceneId of 0 is accepted.
         if (Stage.instance && snapshot.sceneId != 0 && Stage.instance.netId.Value != snapshot.sceneId) return;
         var route = SnapshotRoutes.Classify(snapshot.kind, snapshot.machine, snapshot.race != null, snapshot.race?.minimum ?? 0, snapshot.race?.maximum ?? 0);
-        if (route == SnapshotKind.None) return;
+        if (route == SnapshotKind.Ignore) return;
         if (route == SnapshotKind.Race) {
             if (lounge && lounge.Race) lounge.Race.Receive(snapshot.race);
             return;

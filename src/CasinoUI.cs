@@ -1596,7 +1596,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             tableClock.text = snapshot.phase == TablePhase.Betting
                 ? seconds > 0 ? "BETS CLOSE IN " + Mathf.CeilToInt(seconds) + "s"
                   : betInFlight || draftDirty ? "PLACING CHIPS…" : "Place a wager to start the 15s countdown"
-                : snapshot.phase == TablePhase.Play
+                : snapshot.phase == TablePhase.Playing
                     ? selectedTable == TableKind.Roulette ? "BALL SPINNING · " + Mathf.CeilToInt(seconds) + "s"
                       : (snapshot.turn == MyId ? "YOUR TURN" : "Turn: " + snapshot.seats.FirstOrDefault(s => s.id == snapshot.turn)?.name) + " · " + Mathf.CeilToInt(seconds) + "s"
                 : "Next round in " + Mathf.CeilToInt(seconds) + "s";
@@ -1787,7 +1787,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             : Games.Value(dealerCards)), 22, Gold, .3f, .845f, .7f, .885f);
         SharedCardRow("dealer", dealerCards, .5f, .68f, .56f);
         bool hasSecondHand = mine.secondCards is { Length: > 0 };
-        bool canPlay = snapshot.phase == TablePhase.Play && snapshot.turn == MyId && !mine.done;
+        bool canPlay = snapshot.phase == TablePhase.Playing && snapshot.turn == MyId && !mine.done;
         if (hasSecondHand)
         {
             PlaceText((mine.activeHand == 0 && canPlay ? "▶ " : "") + "HAND 1 · "

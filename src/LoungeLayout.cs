@@ -1,6 +1,5 @@
 using System;
 namespace BazaarCasino {
-    public enum TableKind { Blackjack, Roulette }
     /// <summary>Authored lounge geometry.</summary>
     public static class LoungeLayout {
         public const float Width = 60, Depth = 60, Height = 16, DoorZ = -28, ArrivalZ = -25.5f, RaceZ = 10, LaneWidth = 3.2f;

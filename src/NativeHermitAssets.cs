@@ -153,7 +153,7 @@ namespace BazaarCasino {
                 PlayableExtensions.SetInputWeight(mixer,i, i==current ? blend : i==previous ? 1-blend : 0);
             // Running loops by taking the fractional part of progress; other phases map progress
             // straight onto clip length, so 0–1 spans the clip.
-            double time=pose.phase==CrabMotionPhase.Running
+            double time=pose.phase==CrabMotionPhase.Run
                 ? pose.progress%1*lengths[index]
                 : pose.progress*lengths[index];
             PlayableExtensions.SetTime(clips[index],time);

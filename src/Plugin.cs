@@ -64,6 +64,7 @@ namespace BazaarCasino
     /// </summary>
     public enum TableKind : byte
     {
+        None = 0,
         Blackjack = 1,
         Roulette = 2
     }

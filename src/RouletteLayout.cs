@@ -27,7 +27,7 @@ namespace BazaarCasino {
             // Spots are tested in order and the first hit wins, so overlapping edges go to the
             // lower choice and number.
             for (int c=0;c<=12;c++) for (int n=0;n<(c==6?37:1);n++) {
-                var centre=Centre(c,n),size=Size(c,n);
+                SeatPoint centre=Centre(c,n),size=Size(c,n);
                 if (Math.Abs(x-centre.x)<=size.x*.5f && Math.Abs(z-centre.z)<=size.z*.5f) {
                     choice=c; number=n; return true;
                 }

@@ -1,6 +1,4 @@
 namespace BazaarCasino {
-    public enum SnapshotKind { Ignore, Slot, Table, Race }
-
     /// <summary>Routes an authoritative snapshot without letting a slot steal a table/race.</summary>
     public static class SnapshotRoutes {
         public static SnapshotKind Classify(int kind, int machine, bool hasRace, int minimum, int maximum) {

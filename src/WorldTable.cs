@@ -477,7 +477,7 @@ namespace BazaarCasino
                 foreach (TableSeatState seat in snapshot.seats)
                 {
                     if (seat.slot<0 || seat.slot>=8) continue;
-                    names[seat.slot].text=seat.name+"\n"+(snapshot.phase==2?seat.result+" · "+seat.payout:
+                    names[seat.slot].text=seat.name+"\n"+(snapshot.phase==TablePhase.Results?seat.result+" · "+seat.payout:
                         seat.wager>0?seat.total+" · "+seat.wager+" gold":"Waiting");
                     if (snapshot.turn==seat.id) names[seat.slot].text="<color=#FFFFFF>▶ "+names[seat.slot].text+"</color>";
                     Vector3 seatPosition=SeatPosition(seat.slot);
@@ -496,7 +496,7 @@ namespace BazaarCasino
             DrawChips(snapshot);
             // celebratedRound makes the win effect fire once per round, even though results-phase
             // snapshots keep arriving with new revisions.
-            if (snapshot.phase==2 && snapshot.round!=celebratedRound)
+            if (snapshot.phase==TablePhase.Results && snapshot.round!=celebratedRound)
             {
                 celebratedRound=snapshot.round;
                 foreach (var seat in snapshot.seats.Where(s=>s.payout>s.wager)) StartCoroutine(WinCoins(seat));
@@ -625,14 +625,14 @@ namespace BazaarCasino
             // running between snapshots and never goes below zero.
             float remaining=Mathf.Max(0,state.remaining-(Time.unscaledTime-receivedAt));
             string status=state.phase==0 ? (remaining>0 ? "Bets close in "+Mathf.CeilToInt(remaining)+"s" : "E to join • Gold wagers") :
-                state.phase==1 ? (Kind==TableKind.Roulette ? "Ball spinning…" : "Turn: "+state.seats.FirstOrDefault(s=>s.id==state.turn)?.name+" · "+Mathf.CeilToInt(remaining)+"s") :
+                state.phase==TablePhase.Playing ? (Kind==TableKind.Roulette ? "Ball spinning…" : "Turn: "+state.seats.FirstOrDefault(s=>s.id==state.turn)?.name+" · "+Mathf.CeilToInt(remaining)+"s") :
                 (Kind==TableKind.Roulette ? "RESULT: "+state.number+" • Next round soon" : "Round complete • Next round soon");
             title.text=(Kind==TableKind.Blackjack?"BLACKJACK":"ROULETTE")+"\n"+status;
             if (Kind!=TableKind.Roulette || replay==null || state.phase==0) { if (ball) ball.gameObject.SetActive(false); return; }
             ball.gameObject.SetActive(true);
             // In the results phase the replay is pinned to its last frame, so the ball rests in
             // the winning pocket however long the phase lasts.
-            float t=state.phase==2 ? replay.duration : replayElapsed+Time.unscaledTime-receivedAt;
+            float t=state.phase==TablePhase.Results ? replay.duration : replayElapsed+Time.unscaledTime-receivedAt;
             // Frames are indexed at 30 per second; for example t = 2.5 s reads frame 75, clamped
             // to the last frame once the spin has run out.
             int index=Mathf.Clamp(Mathf.FloorToInt(t*30),0,replay.frames.Count-1);
