@@ -119,7 +119,7 @@ namespace RoR2 {
 
     public enum ItemIndex { None = -1 }
     public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, VoidTier1, VoidTier2, VoidTier3, VoidBoss, AssignedAtRuntime }
-    public enum ItemTag { Any }
+    public enum ItemTag { Any, WorldUnique = 9, Scrap = 10 }
 
     public sealed class ItemDef : ScriptableObject {
         public ItemIndex itemIndex = ItemIndex.None;

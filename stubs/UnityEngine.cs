@@ -692,11 +692,15 @@ namespace UnityEngine.SceneManagement {
         public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static Scene GetActiveScene() => active;
         public static Scene GetSceneByName(string name) => active.sceneName == name && active.isLoaded ? active : default;
-        /// <summary>Unloads every object of the old scene but those kept on load, then raises sceneLoaded.</summary>
-        public static void LoadScene(string name) {
+        /// <summary>
+        /// Unloads every object of the old scene but those kept on load, lets populate build the new
+        /// scene's objects (what the scene file holds in the engine), then raises sceneLoaded.
+        /// </summary>
+        public static void LoadScene(string name, Action populate = null) {
             foreach (var go in GameObject.all.Where(g => g.transform.parent == null && !g.persistent).ToArray()) go.DestroyNow();
             loaded.Remove(active.id);
             active = new Scene { id = nextId++, sceneName = name }; loaded.Add(active.id);
+            populate?.Invoke();
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
     }
