@@ -31,7 +31,8 @@ public static class Commands
             case "point": Point(world, argument); return;
             case "mouse":
                 if (argument != "" && argument != "right") { Console.WriteLine("mouse takes nothing or right"); return; }
-                Input.Hold(Array.Empty<KeyCode>(), argument == "right" ? 1 : 0); step(); Input.Hold(Array.Empty<KeyCode>());
+                // The button comes up on the next frame, so presses in a row are each seen.
+                Input.Hold(Array.Empty<KeyCode>(), argument == "right" ? 1 : 0); step(); Input.Hold(Array.Empty<KeyCode>()); step();
                 return;
             case "type": Type(argument, step); return;
             case "look": Look(world); return;
@@ -68,6 +69,7 @@ public static class Commands
         step();
         if (code == KeyCode.E) Interact(world);
         Input.Hold(Array.Empty<KeyCode>()); player?.Hold(Array.Empty<int>());
+        step();
     }
 
     /// <summary>The nearest usable interactable within reach, measured to its colliders.</summary>
@@ -84,16 +86,20 @@ public static class Commands
         else Console.WriteLine("Nothing to use within reach.");
     }
 
+    /// <summary>A text scrolled outside a masking rect, as the machines' reels do, is not seen.</summary>
+    static bool Masked(TMP_Text text) => text.GetComponentsInParent<RectMask2D>().Any(mask =>
+        !mask.rectTransform.rect.Contains(mask.transform.InverseTransformPoint(text.transform.position)));
+
     static float Distance(Bounds bounds, Vector3 point) => Vector3.Distance(Vector3.Max(bounds.min, Vector3.Min(bounds.max, point)), point);
 
     static void Click(string text, Action step)
     {
         var buttons = Object.FindObjectsOfType<Button>().Where(b => b.interactable)
-            .Select(b => (button: b, label: b.GetComponentInChildren<TMP_Text>()?.text ?? "")).ToArray();
+            .SelectMany(b => b.GetComponentsInChildren<TMP_Text>().Select(label => (button: b, label: label.text))).ToArray();
         var match = buttons.FirstOrDefault(b => b.label == text);
         if (!match.button) match = buttons.FirstOrDefault(b => b.label.StartsWith(text, StringComparison.Ordinal));
         if (!match.button) { Console.WriteLine("No button showing " + text + "."); return; }
-        match.button.onClick.Invoke();
+        match.button!.onClick.Invoke();
         step();
     }
 
@@ -134,7 +140,7 @@ public static class Commands
                 Console.WriteLine("  " + (button ? (button!.interactable ? "[" + Flat(text.text) + "]" : "(" + Flat(text.text) + ")") : Flat(text.text)));
             }
         }
-        var near = Object.FindObjectsOfType<TMP_Text>().Where(t => t.text != "" && (t is TextMeshPro || t.GetComponentInParent<Canvas>()?.renderMode == RenderMode.WorldSpace))
+        var near = Object.FindObjectsOfType<TMP_Text>().Where(t => t.text != "" && (t is TextMeshPro || t.GetComponentInParent<Canvas>()?.renderMode == RenderMode.WorldSpace) && !Masked(t))
             .Select(t => (text: t, distance: Vector3.Distance(t.transform.position, world.Body.corePosition))).Where(x => x.distance <= 12).OrderBy(x => x.distance).ToArray();
         Console.WriteLine("Nearby:");
         foreach (var (text, distance) in near) Console.WriteLine("  " + distance.ToString("0.0", CultureInfo.InvariantCulture) + " m  " + Flat(text.text));

@@ -209,7 +209,7 @@ public sealed class World
         var exit = new GameObject("SceneExit").AddComponent<SceneExitController>();
         exit.destinationScene = ScriptableObject.CreateInstance<SceneDef>(); exit.destinationScene.baseSceneName = scene;
         exit.Begin();
-        for (int i = 0; i < 30 && exit.GetComponent<ConvertPlayerMoneyToExperience>(); i++) step();
+        for (int i = 0; i < 300 && exit.GetComponent<ConvertPlayerMoneyToExperience>(); i++) step();
         step();
         LoadStage(scene);
     }

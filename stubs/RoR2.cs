@@ -101,9 +101,14 @@ namespace RoR2 {
 
     public sealed class ConvertPlayerMoneyToExperience : MonoBehaviour {
         void FixedUpdate() => On.RoR2.ConvertPlayerMoneyToExperience.Chain(Convert)(this);
+        /// <summary>Drains an eighth of each player's gold a step; done once every wallet is empty.</summary>
         static void Convert(ConvertPlayerMoneyToExperience self) {
-            foreach (var user in NetworkUser.readOnlyInstancesList) if (user && user.master) { user.master.experience += user.master.money; user.master.money = 0; }
-            Destroy(self);
+            bool left = false;
+            foreach (var user in NetworkUser.readOnlyInstancesList) if (user && user.master && user.master.money > 0) {
+                uint part = Math.Max(1, user.master.money / 8);
+                user.master.experience += part; user.master.money -= part; left = true;
+            }
+            if (!left) Destroy(self);
         }
     }
 

@@ -64,7 +64,7 @@ namespace UnityEngine.UI {
         public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
     }
     public class Outline : Shadow { }
-    public class RectMask2D : UIBehaviour { }
+    public class RectMask2D : UIBehaviour { public RectTransform rectTransform => (RectTransform)transform; }
 
     public class ScrollRect : UIBehaviour {
         public bool horizontal { get; set; } = true;

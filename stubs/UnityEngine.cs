@@ -156,6 +156,9 @@ namespace UnityEngine {
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
             var found = new List<T>(); transform.Collect(found, includeInactive); return found.ToArray();
         }
+        public T[] GetComponentsInParent<T>() {
+            var found = new List<T>(); for (var t = transform; t != null; t = t.parent) found.AddRange(t.gameObject.components.OfType<T>()); return found.ToArray();
+        }
         public T GetComponentInParent<T>() {
             for (var t = transform; t != null; t = t.parent) if (t.gameObject.activeInHierarchy) { var c = t.GetComponent<T>(); if (c != null) return c; }
             return default;
