@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -29,19 +30,32 @@ public sealed class World
     readonly Queue<byte[]> inbox = new();
     readonly List<(uint id, string name)> players;
     readonly Dictionary<uint, CharacterMaster> masters = new();
-    GameObject assets = null!;
+    GameObject assets = null!, game = null!;
     CharacterBody body = null!;
     NetworkClient client = null!;
     int stages;
 
-    /// <summary>Starts a world whose players are listed by master net id; localId is the one typing.</summary>
-    public World(bool host, uint localId, string folder, (uint, string)[] players)
+    /// <summary>Where this world's commands and log lines are written.</summary>
+    public readonly TextWriter Output;
+
+    /// <summary>
+    /// Starts a world whose players are listed by master net id, localId being the one typing, on
+    /// the stage with that name and number (the host's, for a guest that joins later).
+    /// </summary>
+    public World(bool host, uint localId, string folder, (uint, string)[] players, TextWriter output, string stage = "bazaar", int stageNumber = 1)
     {
-        this.host = host; this.localId = localId; this.players = players.ToList();
+        this.host = host; this.localId = localId; this.players = players.ToList(); Output = output;
+        Debug.sink = output.WriteLine;
         StartModLoader(folder);
         StartGame();
-        LoadStage("bazaar");
+        LoadStage(stage, stageNumber);
     }
+
+    public bool IsHost => host;
+    public int StageNumber => stages;
+    public string StageName => SceneManager.GetActiveScene().name;
+    /// <summary>Told the name and number of each stage the host loads, so other worlds can follow.</summary>
+    public Action<string, int>? StageLoaded;
 
     void StartModLoader(string folder)
     {
@@ -55,7 +69,7 @@ public sealed class World
 
     void StartGame()
     {
-        var game = new GameObject("Game");
+        game = new GameObject("Game");
         Object.DontDestroyOnLoad(game);
         var console = game.AddComponent<RoR2.Console>();
         console.SetConVar("volume_music", "80"); console.SetConVar("audio_focused_only", "1");
@@ -92,7 +106,40 @@ public sealed class World
         // The guest's link: bytes from the guest arrive on this end; sends go out through ToPeer.
         peerConnection = new NetworkConnection(bytes => ToPeer?.Invoke(bytes));
     }
-    NetworkConnection? peerConnection;
+    NetworkConnection peerConnection = null!;
+
+    /// <summary>On the host: a second player joins, with a body on the current stage.</summary>
+    public void Join(uint id, string name)
+    {
+        players.Add((id, name));
+        NetworkServer.connections.Add(peerConnection);
+        masters[id] = AddPlayer(id, name, game.transform);
+        SpawnBody(id);
+    }
+
+    /// <summary>What this world owns for the others: its player's body pose and, on the host, every wallet.</summary>
+    public string Replicate()
+    {
+        var t = body.transform;
+        string Number(float value) => value.ToString("R", CultureInfo.InvariantCulture);
+        var lines = new List<string> { "pose " + localId + " " + Number(t.position.x) + " " + Number(t.position.y) + " " + Number(t.position.z) + " " + Number(t.eulerAngles.y) };
+        if (host) lines.AddRange(masters.Select(m => "gold " + m.Key + " " + m.Value.money));
+        return string.Join("\n", lines);
+    }
+
+    /// <summary>Takes the other world's poses for bodies it owns and, on a guest, the host's wallets.</summary>
+    public void Apply(string state)
+    {
+        foreach (var line in state.Split('\n'))
+        {
+            var part = line.Split(' ');
+            if (!masters.TryGetValue(uint.Parse(part[1], CultureInfo.InvariantCulture), out var master)) continue;
+            if (part[0] == "gold") { if (!host) master.money = uint.Parse(part[2], CultureInfo.InvariantCulture); continue; }
+            var other = master.GetBody(); if (master == Master || !other) continue;
+            float Read(int i) => float.Parse(part[i], CultureInfo.InvariantCulture);
+            other.transform.SetPositionAndRotation(new Vector3(Read(2), Read(3), Read(4)), Quaternion.Euler(0, Read(5), 0));
+        }
+    }
 
     /// <summary>Carries this world's outgoing network bytes to the other player's world.</summary>
     public Action<byte[]>? ToPeer;
@@ -144,11 +191,11 @@ public sealed class World
     }
 
     /// <summary>Loads a stage: the Bazaar with its floor, alcove and shops, or any other as a plain floor.</summary>
-    void LoadStage(string name)
+    public void LoadStage(string name, int number)
     {
         SceneManager.LoadScene(name, () =>
         {
-            stages++;
+            stages = number;
             var stage = new GameObject("Stage");
             var sceneDef = ScriptableObject.CreateInstance<SceneDef>(); sceneDef.baseSceneName = name;
             stage.AddComponent<SceneInfo>().sceneDef = sceneDef;
@@ -164,15 +211,16 @@ public sealed class World
                     var shop = GameObject.CreatePrimitive(PrimitiveType.Cube); shop.name = "ShopTerminal";
                     shop.transform.position = new Vector3(x, -24.8f, -6); shop.AddComponent<PurchaseInteraction>();
                 }
-            foreach (var (id, _) in players) SpawnBody(id, new Vector3(-135 + (id - 101) * 2f, -24.3f, -18));
+            foreach (var (id, _) in players) SpawnBody(id);
         });
+        if (host) StageLoaded?.Invoke(name, number);
     }
 
-    void SpawnBody(uint id, Vector3 position)
+    void SpawnBody(uint id)
     {
         var master = masters[id];
         var go = new GameObject("SurvivorBody " + id);
-        go.transform.SetPositionAndRotation(position, Quaternion.Euler(0, -90, 0));
+        go.transform.SetPositionAndRotation(new Vector3(-135 + (id - 101) * 2f, -24.3f, -18), Quaternion.Euler(0, -90, 0));
         var identity = go.AddComponent<NetworkIdentity>(); identity.netId = new NetworkInstanceId(200 + id * 10 + (uint)stages);
         identity.hasAuthority = id == localId;
         var characterBody = go.AddComponent<CharacterBody>();
@@ -211,6 +259,6 @@ public sealed class World
         exit.Begin();
         for (int i = 0; i < 300 && exit.GetComponent<ConvertPlayerMoneyToExperience>(); i++) step();
         step();
-        LoadStage(scene);
+        LoadStage(scene, stages + 1);
     }
 }
