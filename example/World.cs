@@ -117,6 +117,20 @@ public sealed class World
         SpawnBody(id);
     }
 
+    /// <summary>
+    /// Links a guest's world, on a machine of its own, to this host: the network bytes of each reach
+    /// the other and the guest follows the host's stages. Returns the step that runs both a frame
+    /// and replicates what each owns.
+    /// </summary>
+    public Action Link(object guestWorld)
+    {
+        dynamic guest = guestWorld;
+        ToPeer = (Action<byte[]>)Delegate.CreateDelegate(typeof(Action<byte[]>), guestWorld, nameof(FromPeer));
+        guest.ToPeer = (Action<byte[]>)FromPeer;
+        StageLoaded = (name, number) => guest.LoadStage(name, number);
+        return () => { Frame(); guest.Frame(); guest.Apply(Replicate()); Apply(guest.Replicate()); };
+    }
+
     /// <summary>What this world owns for the others: its player's body pose and, on the host, every wallet.</summary>
     public string Replicate()
     {
