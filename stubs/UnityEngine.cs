@@ -23,7 +23,6 @@ namespace UnityEngine {
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !this;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
         /// <summary>Takes effect at the end of the frame, as in the engine.</summary>
         public static void Destroy(Object o) { if (o) EngineLoop.pendingDestroy.Add(o); }
         public static void DontDestroyOnLoad(Object o) {
@@ -56,7 +55,6 @@ namespace UnityEngine {
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] types) {
             this.name = name; scene = SceneManager.GetActiveScene(); all.Add(this);
@@ -366,8 +364,6 @@ namespace UnityEngine {
         public Vector3 localEulerAngles { get => rotation_.eulerAngles; set => rotation_ = Quaternion.Euler(value); }
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Vector3 position {
             get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
             set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
@@ -382,7 +378,6 @@ namespace UnityEngine {
         public Vector3 right => rotation * Vector3.right;
         public Vector3 lossyScale => parentTransform == null ? scale_ : Vector3.Scale(parentTransform.lossyScale, scale_);
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays) {
             bool was = gameObject.activeInHierarchy;
             Vector3 world = position; Quaternion turn = rotation; Vector3 scale = lossyScale;
@@ -500,9 +495,7 @@ namespace UnityEngine {
     }
 
     public sealed class RenderTexture : Object {
-        public readonly int width, height;
-        RenderTexture(int width, int height) { this.width = width; this.height = height; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture();
         public static void ReleaseTemporary(RenderTexture texture) => texture.DestroyNow();
     }
 
@@ -544,7 +537,6 @@ namespace UnityEngine {
     }
 
     public class Renderer : Component {
-        public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material sharedMaterial { get; set; }
         internal virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds();
@@ -616,7 +608,6 @@ namespace UnityEngine {
         float[] samples = new float[0];
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 || channels == 0 ? 0 : (float)samples.Length / channels / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, channels = channels, frequency = frequency, samples = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, samples, offsetSamples * channels, Math.Min(data.Length, samples.Length - offsetSamples * channels)); return true; }
