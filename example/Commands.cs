@@ -51,7 +51,7 @@ public static class Commands
     {
         var found = Object.FindObjectsOfType<Transform>().Where(t => t.name == name).OrderBy(t => Vector3.Distance(t.position, world.Body.corePosition)).FirstOrDefault();
         if (!found) output.WriteLine("Nothing named " + name + " here.");
-        return found ? found.gameObject : null;
+        return found ? found!.gameObject : null;
     }
 
     static void Goto(World world, string name)

@@ -38,8 +38,7 @@ namespace UnityEngine.Playables {
     }
 
     public struct Playable : IPlayable {
-        internal PlayableHandle handle;
-        public PlayableHandle GetHandle() => handle;
+        public PlayableHandle GetHandle() => null;
     }
 
     public struct PlayableGraph {
