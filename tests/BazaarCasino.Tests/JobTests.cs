@@ -200,6 +200,10 @@ public class JobTests
         Assert.Contains("RETURN TO BAZAAR", guest.Do(IntoLounge.Append("look").ToArray()));
         Assert.Contains("Authorized lounge entry for Guest", host.Log);
         Assert.Contains("Lounge travel acknowledged", guest.Log);
+        // A request the host never answers is reported after 6 s.
+        guest.Machine.World.ToPeer = (Action<byte[]>)(bytes => { });
+        Assert.DoesNotContain("Host did not confirm", guest.Do("goto CasinoLoungeExit", "press E", "wait 5.5"));
+        Assert.Contains("Host did not confirm lounge travel", guest.Do("wait 1"));
     }
 
     [Fact]
