@@ -9,9 +9,9 @@ public class JobTests
     // The run's coefficient of 2 scales the case price 50 to 118, which is also the live minimum bet.
     const uint Start = 2000, Minimum = 118;
 
-    static Session InLounge(string config = "")
+    static Player InLounge(string config = "")
     {
-        var game = new Session(config);
+        var game = new Player(config);
         game.Do(IntoLounge);
         return game;
     }
@@ -19,7 +19,7 @@ public class JobTests
     [Fact]
     public void StartBindsEverySettingAndLogsLoaded()
     {
-        var game = new Session();
+        var game = new Player();
         Assert.Contains("Bazaar Casino loaded.", game.Log);
         var config = File.ReadAllText(Path.Combine(game.Folder, "BepInEx", "config", "local.norveren.bazaarcasino.cfg"));
         Assert.Equal(32, Regex.Matches(config, @"^## .+\n# Default value: .*\n(# Acceptable.*\n)?\w+ = ", RegexOptions.Multiline).Count);
@@ -29,7 +29,7 @@ public class JobTests
     [Fact]
     public void ExitToTheBazaarKeepsGoldAndOtherExitsConvertIt()
     {
-        var game = new Session();
+        var game = new Player();
         game.Do("exit bazaar");
         Assert.Equal(Start, game.Gold);
         game.Do("exit golemplains");
@@ -39,7 +39,7 @@ public class JobTests
     [Fact]
     public void TheBazaarGetsTheWholeLounge()
     {
-        var game = new Session();
+        var game = new Player();
         game.Do("wait 1");
         foreach (var line in new[] { "Casino lounge created", "Shared Blackjack table placed", "Shared Roulette table placed", "Item broker spawned",
                      "shared artwork and UI ready", "tables, broker and first render ready", "Casino BGM preloaded" })
@@ -53,7 +53,7 @@ public class JobTests
     [Fact]
     public void DoorsTakeThePlayerInAndBackOut()
     {
-        var game = new Session();
+        var game = new Player();
         Assert.Contains("RETURN TO BAZAAR", game.Do(IntoLounge.Append("look").ToArray()));
         Assert.Contains("CASINO LOUNGE / E · Enter", game.Do("goto CasinoLoungeExit", "press E", "wait 1", "look"));
     }
@@ -194,8 +194,8 @@ public class JobTests
     [Fact]
     public void GuestBuildsTheLoungeFromSnapshotsAndTravelsOnTheHostsReply()
     {
-        var host = new Session();
-        var guest = new Session(id: 102, host: host);
+        var host = new Player();
+        var guest = new Player(id: 102, host: host);
         guest.Do("wait 1");
         Assert.Contains("RETURN TO BAZAAR", guest.Do(IntoLounge.Append("look").ToArray()));
         Assert.Contains("Authorized lounge entry for Guest", host.Log);

@@ -4,17 +4,17 @@ using Example;
 namespace BazaarCasino.Tests;
 
 /// <summary>
-/// A player at the host's machine: the example's world with the plugin, on a machine of its own so
+/// A player at a machine: the example's world with the plugin, on a machine of its own so
 /// every test has its own statics, driven by the typed commands.
 /// </summary>
-sealed class Session
+sealed class Player
 {
     readonly StringWriter output = new();
     public readonly string Folder = Directory.CreateTempSubdirectory("casino").FullName;
     public readonly Machine Machine;
     public Action Step;
 
-    public Session(string config = "", uint id = 101, Session? host = null)
+    public Player(string config = "", uint id = 101, Player? host = null)
     {
         Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "local.norveren.bazaarcasino.cfg"), config);
