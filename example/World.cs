@@ -28,7 +28,6 @@ public sealed class World
     readonly bool host;
     readonly uint localId;
     readonly Queue<byte[]> inbox = new();
-    readonly List<(uint id, string name)> players;
     readonly Dictionary<uint, CharacterMaster> masters = new();
     GameObject assets = null!, game = null!;
     CharacterBody body = null!;
@@ -44,10 +43,10 @@ public sealed class World
     /// </summary>
     public World(bool host, uint localId, string folder, (uint, string)[] players, TextWriter output, string stage = "bazaar", int stageNumber = 1)
     {
-        this.host = host; this.localId = localId; this.players = players.ToList(); Output = output;
+        this.host = host; this.localId = localId; Output = output;
         Debug.sink = output.WriteLine;
         StartModLoader(folder);
-        StartGame();
+        StartGame(players);
         LoadStage(stage, stageNumber);
     }
 
@@ -67,7 +66,7 @@ public sealed class World
         manager.AddComponent<CasinoPlugin>();
     }
 
-    void StartGame()
+    void StartGame((uint, string)[] players)
     {
         game = new GameObject("Game");
         Object.DontDestroyOnLoad(game);
@@ -111,7 +110,6 @@ public sealed class World
     /// <summary>On the host: a second player joins, with a body on the current stage.</summary>
     public void Join(uint id, string name)
     {
-        players.Add((id, name));
         NetworkServer.connections.Add(peerConnection);
         masters[id] = AddPlayer(id, name, game.transform);
         SpawnBody(id);
@@ -225,7 +223,7 @@ public sealed class World
                     var shop = GameObject.CreatePrimitive(PrimitiveType.Cube); shop.name = "ShopTerminal";
                     shop.transform.position = new Vector3(x, -24.8f, -6); shop.AddComponent<PurchaseInteraction>();
                 }
-            foreach (var (id, _) in players) SpawnBody(id);
+            foreach (var id in masters.Keys) SpawnBody(id);
         });
         if (host) StageLoaded?.Invoke(name, number);
     }
