@@ -333,7 +333,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
     CasinoState Process(CharacterMaster master, CasinoRequest request) {
         // A lounge action is never also a table reply. Deliver checks loungeReply first.
         var state = new CasinoState { requestId = request.requestId, minBet = MinimumBet, maxBet = MaximumBet, loungeReply = IsLoungeAction(request.action),
-            tableReply = request.action >= ActionKind.TableJoin && request.action <= ActionKind.TableStart && !IsLoungeAction(request.action),
+            tableReply = request.action >= ActionKind.TableJoin && request.action <= ActionKind.TableSplit && !IsLoungeAction(request.action),
             raceReply = request.action == ActionKind.RaceBet };
         if (!NetworkServer.active || !InBazaar || !master || !master.GetBody() || !master.GetBody().healthComponent.alive || SceneExitController.isRunning) {
             state.message = "Casino is only available while alive inside the Bazaar."; return state;
@@ -354,7 +354,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
                 state.raceReply = true; error = ProcessRace(master, request); state.raceState = MakeRaceSnapshot(); state.message = error ?? "Race wager updated."; session.nextAction = Time.unscaledTime + 0.15f;
             } else if (request.action is ActionKind.LoungeEnter or ActionKind.LoungeExit) {
                 error = ProcessLoungeDoor(master, request, state); state.message = error ?? (request.action == ActionKind.LoungeEnter ? "Welcome to the Casino Lounge." : "Returned to Bazaar."); session.nextAction = Time.unscaledTime + 0.4f;
-            } else if (request.action >= ActionKind.TableJoin && request.action <= ActionKind.TableStart) {
+            } else if (request.action >= ActionKind.TableJoin && request.action <= ActionKind.TableSplit) {
                 error = ProcessTable(master, request); state.message = error ?? "Table updated.";
                 if (worldTables.TryGetValue((TableKind)request.table, out var changed)) state.tableState = MakeSnapshot((TableKind)request.table, changed);
                 session.nextAction = Time.unscaledTime + 0.12f;

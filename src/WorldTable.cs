@@ -369,7 +369,7 @@ namespace BazaarCasino
             SpriteRenderer sprite = go.AddComponent<SpriteRenderer>(); sprite.sprite = art.Get(asset);
             // The scale turns the sprite's own bounds into the requested world size in table
             // units.
-            go.transform.localScale = new Vector3(width / sprite.bounds.size.x, height / sprite.bounds.size.y, 1);
+            go.transform.localScale = new Vector3(width / sprite.sprite.bounds.size.x, height / sprite.sprite.bounds.size.y, 1);
             return sprite;
         }
         private readonly List<Mesh> meshes = new List<Mesh>();

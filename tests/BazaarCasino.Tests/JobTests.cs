@@ -66,13 +66,15 @@ public class JobTests
         Assert.Equal(Start - Minimum, game.Gold);
         game.Do("click Stand up", "wait 0.5");
         Assert.Equal(Start, game.Gold);
-        game.Do("press E", "wait 1", "click Add", "wait 0.5", "click Deal now", "wait 1");
+        game.Do("press E", "wait 1", "point PlayerChips", "mouse", "wait 0.5", "click Deal now", "wait 1");
         Assert.Contains("Local seat applied: Blackjack", game.Log);
+        Assert.Equal(Start - Minimum, game.Gold);
+        // Doubling settles the hand at once, well before the turn timer would stand it.
+        uint staked = Minimum;
+        if (game.Do("look").Contains("  [Double")) { game.Do("click Double", "wait 1"); staked *= 2; }
         var seen = game.Do("look");
-        if (seen.Contains("  [Stand]")) game.Do("click Stand");
-        seen = game.WaitFor("· Returned ");
         int returned = int.Parse(Regex.Match(seen, @"· Returned (\d+) ·").Groups[1].Value);
-        Assert.Equal(Start - Minimum + (uint)returned, game.Gold);
+        Assert.Equal(Start - staked + (uint)returned, game.Gold);
     }
 
     [Fact]
