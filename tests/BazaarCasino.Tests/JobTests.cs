@@ -68,10 +68,14 @@ public class JobTests
         Assert.Equal(Start, game.Gold);
         game.Do("press E", "wait 1", "point PlayerChips", "mouse", "wait 0.5", "click Deal now", "wait 1");
         Assert.Contains("Local seat applied: Blackjack", game.Log);
-        Assert.Equal(Start - Minimum, game.Gold);
-        // Doubling settles the hand at once, well before the turn timer would stand it.
+        // A natural on either side settles on the deal; otherwise doubling settles the hand at once, well before the turn timer would stand it.
         uint staked = Minimum;
-        if (game.Do("look").Contains("  [Double")) { game.Do("click Double", "wait 1"); staked *= 2; }
+        if (game.Do("look").Contains("  [Double"))
+        {
+            Assert.Equal(Start - Minimum, game.Gold);
+            game.Do("click Double", "wait 1");
+            staked *= 2;
+        }
         var seen = game.Do("look");
         int returned = int.Parse(Regex.Match(seen, @"· Returned (\d+) ·").Groups[1].Value);
         Assert.Equal(Start - staked + (uint)returned, game.Gold);
