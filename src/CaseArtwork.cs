@@ -17,7 +17,7 @@ internal static class CaseArtwork {
     internal static void Assign(Image target, ItemDef item) {
         // A missing item leaves the image hidden rather than showing a stale sprite.
         if (!item) { target.enabled = false; return; }
-        if (item.pickupIconSprite) { target.sprite = item.pickupIconSprite; return; }
+        if (item.pickupIconSprite) { target.sprite = item.pickupIconSprite; target.enabled = true; return; }
         AssetReferenceT<Sprite> reference = item.pickupIconSpriteReference;
         if (reference is null || !reference.RuntimeKeyIsValid()) { target.enabled = false; return; }
         // Only the first request for a name starts a load. Later requests reuse its handle, even

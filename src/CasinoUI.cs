@@ -1243,7 +1243,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         if (!IsSlotFocused || activeSlotMachine.IsSpinning || Plugin.Waiting) return;
         // All In is checked again at pull time because the wallet may have changed since it was
         // chosen.
-        if (slotAllIn && !TryAllIn(CasinoPlugin.LocalMaster.money, Plugin.MaximumBet, out bet, out slotResponse)) return;
+        if (slotAllIn) { if (!TryAllIn(CasinoPlugin.LocalMaster.money, Plugin.MaximumBet, out var amount, out slotResponse)) return; bet = amount; }
         slotResponse = "Waiting for host…";
         Plugin.Send(ActionKind.Slots, bet, 0, activeSlotMachine.Index + 1, null, 0, slotAllIn);
     }
@@ -1386,7 +1386,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             Anchors((RectTransform)Button(racePanel.transform, "Custom amount", () => OpenWagerDialog("Derby wager", activeRace.State?.minimum ?? Plugin.MinimumBet,
                 Plugin.MaximumBet, RaceBudget, (amount, all) =>
                     { raceWager = amount; raceAllIn = all; }, raceWager)).transform, .02f, .92f, .19f, .975f);
-            Anchors((RectTransform)Button(racePanel.transform, "All In", () => raceAllIn = TryAllIn(RaceBudget(), Plugin.MaximumBet, out raceWager, out raceMessage)).transform, .20f, .92f, .31f, .975f);
+            Anchors((RectTransform)Button(racePanel.transform, "All In", () => { raceAllIn = TryAllIn(RaceBudget(), Plugin.MaximumBet, out var amount, out raceMessage); if (raceAllIn) raceWager = amount; }).transform, .20f, .92f, .31f, .975f);
             raceViewStatus = Label(racePanel.transform, "", 22, Gold, TextAlignmentOptions.Center);
             Anchors(raceViewStatus.rectTransform, .18f, .845f, .82f, .9f);
         }

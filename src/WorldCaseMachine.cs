@@ -166,9 +166,9 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
         if (message != null && !IsOpening) { notice.text = message; notice.color = Color.white; }
     }
     /// <summary>
-    /// Nothing is redrawn while a result is pending or spinning. The state is still kept for later.
+    /// Nothing is redrawn while a case is spinning. The state is still kept for later.
     /// </summary>
-    internal void Preview(CasinoState state) { lastState = state; if (receipt == 0 && !IsOpening) ShowPreview(state); }
+    internal void Preview(CasinoState state) { lastState = state; if (!IsOpening) ShowPreview(state); }
 
     void ShowPreview(CasinoState state) {
         int[] choices = state?.caseItems ?? [];

@@ -84,15 +84,16 @@ public class SeatTests
 public class SnapshotRoutesTests
 {
     [Theory]
-    [InlineData(1, 1, false, 0, 0, SnapshotKind.Slot)]
-    [InlineData(3, 3, true, 1, 1, SnapshotKind.Slot)]
+    [InlineData(0, 1, false, 0, 0, SnapshotKind.Slot)]
+    [InlineData(1, 1, false, 0, 0, SnapshotKind.Table)]
+    [InlineData(3, 3, true, 1, 1, SnapshotKind.Race)]
     [InlineData(1, 0, false, 0, 0, SnapshotKind.Table)]
     [InlineData(2, 4, false, 0, 0, SnapshotKind.Table)]
     [InlineData(3, 0, true, 1, 1, SnapshotKind.Race)]
     [InlineData(3, 0, false, 1, 1, SnapshotKind.Ignore)]
     [InlineData(3, 0, true, 0, 1, SnapshotKind.Ignore)]
     [InlineData(3, 0, true, 2, 1, SnapshotKind.Ignore)]
-    public void ClassifyPutsMachinesFirst(int kind, int machine, bool race, int minimum, int maximum, SnapshotKind route)
+    public void ClassifyPutsTablesAndRacesBeforeMachines(int kind, int machine, bool race, int minimum, int maximum, SnapshotKind route)
     {
         Assert.Equal(route, SnapshotRoutes.Classify(kind, machine, race, minimum, maximum));
     }
