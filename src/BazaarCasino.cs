@@ -252,7 +252,7 @@ internal static class GachaRules {
 
   internal static float RevealProgress(float elapsed) {
     // Start quickly, then glide instead of snapping.
-    float normalized=Math.Max(0,Math.Min(1,elapsed/5.2f));
+    float normalized=Math.Max(0,Math.Min(1,elapsed/SpinTiming.Case));
     float inverse=1-normalized;
     // Ease-out quartic: at half time (2.6 s) progress is 1-0.5^4 = 0.9375.
     return 1-(float)Math.Pow(inverse,4);
@@ -261,7 +261,7 @@ internal static class GachaRules {
   // Fills every card gradually, with a light dealing-order delay.
   internal static float ReelElapsed(float elapsed,int row,int count) {
     if(!CaseBatchRules.ValidCount(count)||row<0||row>=count)throw new ArgumentOutOfRangeException();
-    const float fullDuration=5.2f;
+    const float fullDuration=SpinTiming.Case;
     if(elapsed>=fullDuration)return fullDuration;
     float stagger=.06f;
     // The last row starts (count-1)*0.06 s late, so each row runs faster and all rows still end at
@@ -407,7 +407,7 @@ public sealed class BlackjackRound {
 /// <summary>The scripted crab race. The same seed reproduces the same pauses and winner.</summary>
 public sealed class CrabRun {
   public const int Count=4;
-  readonly double[,] runs=new double[Count,7],rests=new double[Count,7];
+  readonly double[,] runs=new double[Count,Legs],rests=new double[Count,Legs];
   public readonly double[] finish=new double[Count];
   public const int Legs=7;
   public const float Length=28;
@@ -437,10 +437,10 @@ public sealed class CrabRun {
   public CrabMotion Sample(int lane,double elapsed) {
     if(lane<0||lane>=Count)throw new ArgumentOutOfRangeException(nameof(lane));
     double t=Math.Max(0,elapsed);
-    for(int segment=0;segment<7;segment++) {
+    for(int segment=0;segment<Legs;segment++) {
       // Each of the 7 legs covers Length/7 = 4 metres; halfway through leg 2 gives (2+0.5)*4 = 10
       // m.
-      if(t<runs[lane,segment])return new CrabMotion{position=(float)((segment+t/runs[lane,segment])*28/7),phase=CrabMotionPhase.Run,progress=t*(4/runs[lane,segment])/2};
+      if(t<runs[lane,segment])return new CrabMotion{position=(float)((segment+t/runs[lane,segment])*Length/Legs),phase=CrabMotionPhase.Run,progress=t*(4/runs[lane,segment])/2};
       t-=runs[lane,segment];
       double duration=rests[lane,segment];
       if(t<duration) {
@@ -449,7 +449,7 @@ public sealed class CrabRun {
         double dig=Math.Min(.25,duration/3),remaining=duration-t;
         var phase=t<dig?CrabMotionPhase.DigIn:remaining<dig?CrabMotionPhase.DigOut:CrabMotionPhase.Buried;
         // Burrow rises to 1 during dig-in, holds at 1, then falls back to 0 during dig-out.
-        return new CrabMotion{position=(segment+1)*Length/7,phase=phase,progress=phase==CrabMotionPhase.DigOut?1-remaining/dig:phase==CrabMotionPhase.DigIn?t/dig:0,burrow=(float)Math.Min(1,Math.Min(t/dig,remaining/dig))};
+        return new CrabMotion{position=(segment+1)*Length/Legs,phase=phase,progress=phase==CrabMotionPhase.DigOut?1-remaining/dig:phase==CrabMotionPhase.DigIn?t/dig:0,burrow=(float)Math.Min(1,Math.Min(t/dig,remaining/dig))};
       }
       t-=duration;
     }

@@ -7,7 +7,7 @@ internal sealed class CasinoLounge:MonoBehaviour
     internal static string Diagnostic;
     internal static CasinoLounge TrySpawn()
     {
-        var doorAnchor=new Vector3(-123.7f,-23.34f,-43.23f);var forward=new Vector3(.977001f,0f,.213235f);var right=new Vector3(-.213235f,0f,.977001f);
+        var doorAnchor=new Vector3(-123.7f,-23.34f,-43.23f);var forward=new Vector3(BazaarEntranceLayout.SideX,0f,BazaarEntranceLayout.SideZ);var right=new Vector3(-BazaarEntranceLayout.SideZ,0f,BazaarEntranceLayout.SideX);
         var rotation=Quaternion.LookRotation(-forward);
         var purchases=Object.FindObjectsOfType<PurchaseInteraction>();
         var validated=Vector3.zero;
@@ -15,7 +15,7 @@ internal sealed class CasinoLounge:MonoBehaviour
         var alcoveRotation=Quaternion.LookRotation(-forward);
         foreach(var candidate in BazaarEntranceLayout.Candidates())
         {
-            var portal=new Vector3(candidate.x,-25.3f,candidate.z);
+            var portal=new Vector3(candidate.x,BazaarEntranceLayout.ProbeY,candidate.z);
             // The floor must face mostly upward, with a normal y of at least .7, or about 45
             // degrees, for the portal to stand on it.
             if(!Physics.Raycast(portal+Vector3.up*8f,Vector3.down,out var floorHit,18f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)||floorHit.normal.y<.7f)continue;
@@ -76,7 +76,7 @@ internal sealed class CasinoLounge:MonoBehaviour
             room.Entrance=CasinoLoungeDoor.Create(room,false,doorPosition,doorRotation);room.Entrance.transform.SetParent(go.transform,true);
             // The exit sits 28 units back from the centre, near the -30 end wall, beside the
             // arrival point at -25.5.
-            room.Exit=CasinoLoungeDoor.Create(room,true,go.transform.TransformPoint(new Vector3(0f,0f,-28f)),rotation);room.Exit.transform.SetParent(go.transform,true);
+            room.Exit=CasinoLoungeDoor.Create(room,true,go.transform.TransformPoint(new Vector3(0f,0f,LoungeLayout.DoorZ)),rotation);room.Exit.transform.SetParent(go.transform,true);
             return room;
         }
         catch{Object.Destroy(go);throw;}
@@ -84,7 +84,7 @@ internal sealed class CasinoLounge:MonoBehaviour
     internal Vector3 TablePosition(TableKind kind)
     {var s=LoungeLayout.Table(kind);return transform.TransformPoint(new Vector3(s.x,.08f,s.z));}
     internal Quaternion TableRotation=>transform.rotation*Quaternion.Euler(0f,90f,0f);
-    internal Vector3 Arrival=>transform.TransformPoint(new Vector3(0,.08f,-25.5f));
+    internal Vector3 Arrival=>transform.TransformPoint(new Vector3(0,.08f,LoungeLayout.ArrivalZ));
     internal bool Contains(Vector3 world)
     {var p=transform.InverseTransformPoint(world);return LoungeLayout.Contains(p.x,p.y,p.z);}
     internal Vector3 ReturnPosition()
@@ -105,12 +105,12 @@ internal sealed class CasinoLounge:MonoBehaviour
         font=Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().FirstOrDefault(t=>t&&t.font)?.font;
         var dark=new Color(.095f,.15f,.21f);var gold=new Color(.9f,.69f,.28f);var trim=new Color(.09f,.28f,.39f);
         // Shell and art-deco transitions.
-        Cube("LoungeFloor",new Vector3(0,-.5f,0),new Vector3(60,1,60),dark,true);
-        Cube("Ceiling",new Vector3(0,16.5f,0),new Vector3(60,1,60),dark,true);
+        Cube("LoungeFloor",new Vector3(0,-.5f,0),new Vector3(LoungeLayout.Width,1,LoungeLayout.Depth),dark,true);
+        Cube("Ceiling",new Vector3(0,16.5f,0),new Vector3(LoungeLayout.Width,1,LoungeLayout.Depth),dark,true);
         foreach(int side in new[]{-1,1})
         {
-            Cube("SideWall",new Vector3(side*60f/2f,8,0),new Vector3(.5f,16,60),dark,true);
-            Cube("EndWall",new Vector3(0,8,side*60f/2f),new Vector3(60,16,.5f),dark,true);
+            Cube("SideWall",new Vector3(side*LoungeLayout.Width/2f,8,0),new Vector3(.5f,LoungeLayout.Height,LoungeLayout.Depth),dark,true);
+            Cube("EndWall",new Vector3(0,8,side*LoungeLayout.Depth/2f),new Vector3(LoungeLayout.Width,LoungeLayout.Height,.5f),dark,true);
             Cube("GoldWallBand",new Vector3(side*29.7f,1.5f,0),new Vector3(.12f,.12f,59f),gold,false);
             Cube("GoldEndBand",new Vector3(0,1.5f,side*29.7f),new Vector3(59f,.12f,.12f),gold,false);
         }

@@ -391,7 +391,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
                             BroadcastSlotResult(request.number, state.reels, state.payout - staked);
                             // The 3.8 s cooldown matches the machine lock set in
                             // BroadcastSlotResult.
-                            session.nextAction = Time.unscaledTime + 3.8f;
+                            session.nextAction = Time.unscaledTime + SpinTiming.Reels;
                         }
                     }
                 }
@@ -523,7 +523,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         master.money -= (uint)total;
         session.caseToken++; session.caseRewards = rewards; session.caseItem = rewards[0];
         session.caseSeed = rng.Next(); session.caseStarted = Time.unscaledTime;
-        session.caseReadyAt = Time.unscaledTime + 5.2f; session.casePending = true;
+        session.caseReadyAt = Time.unscaledTime + SpinTiming.Case; session.casePending = true;
         session.caseCost = total; session.caseUnitPrice = unit;
         session.caseCommand = RoR2.Artifacts.CommandArtifactManager.IsCommandArtifactEnabled;
         state.game = 5; state.wager = total; state.message = "Cases redeemed."; return null;
@@ -926,7 +926,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
     void BroadcastSlotResult(int number, int[] reels, int net) {
         // Only three machines have ready and display slots.
         if (number < 1 || number > 3) return;
-        slotReadyAt[number - 1] = Time.unscaledTime + 3.8f;
+        slotReadyAt[number - 1] = Time.unscaledTime + SpinTiming.Reels;
         slotStartedAt[number - 1] = Time.unscaledTime;
         var snapshot = new TableSnapshot { machine = number, slotSpin = ++slotSpinCounter,
             slotReels = reels, slotNet = net, sceneId = Stage.instance ? Stage.instance.netId.Value : 0 };

@@ -8,8 +8,6 @@ using System.Linq;
 namespace BazaarCasino;
 
 internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
-    const float cabinetHeight = 5.75f;
-
     MachineCanvas screen, controls, info;
     ReelRow[] rows = [];
     RectTransform viewport;
@@ -30,13 +28,13 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
     int[] previewItems;
     internal int SelectedCount { get; private set; } = 1;
 
-    internal float CameraHeight => cabinetHeight * .5f;
+    internal float CameraHeight => CaseLayout.CabinetHeight * .5f;
     /// <summary>
     /// Distance that fits half the cabinet height in a 22.5° half-angle, plus 12% margin: 2.875 /
     /// tan 22.5° ≈ 6.94, times 1.12 ≈ 7.77. It is never closer than 4.2.
     /// </summary>
     internal float CameraDistance => Mathf.Max(4.2f,
-        cabinetHeight * .5f / Mathf.Tan(22.5f * Mathf.Deg2Rad) * 1.12f);
+        CaseLayout.CabinetHeight * .5f / Mathf.Tan(22.5f * Mathf.Deg2Rad) * 1.12f);
     internal void SelectCount(int count) {
         // The batch size is locked while reels spin, since the rows in use belong to the running
         // animation.
@@ -77,20 +75,20 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
     }
 
     void Build() {
-        screen = new MachineCanvas(transform, "CaseScreen3D", new Vector3(0, 1.93f, -.945f), new Vector2(630, 230), .005f);
+        screen = new MachineCanvas(transform, "CaseScreen3D", new Vector3(0, 1.93f, -.945f), new Vector2(630, 230), CaseLayout.PixelScale);
         viewport = MachineCanvas.Rect(screen.Root, "Physical case window");
         MachineCanvas.Place(viewport, 0, 0, 1, 1);
         Image screenBg = viewport.gameObject.AddComponent<Image>();
         screenBg.color = new Color(.025f, .045f, .06f); screenBg.raycastTarget = false;
         viewport.gameObject.AddComponent<RectMask2D>();
-        controls = new MachineCanvas(transform, "CacheControls3D", new Vector3(0, .94f, -.957f), new Vector2(630, 148), .005f);
+        controls = new MachineCanvas(transform, "CacheControls3D", new Vector3(0, .94f, -.957f), new Vector2(630, 148), CaseLayout.PixelScale);
         for (int b = 0; b < BatchCounts.Length; b++)
             batchButtons[b] = controls.Button(b + 1, BatchCounts[b] + "x", 17, b * .24f, .73f, (b + 1) * .24f - .02f, .98f);
         openButton = controls.Button(0, "OPEN CASE", 17, .20f, .32f, .74f, .69f);
         controls.Button(4, "ESC · Exit", 14, .77f, .32f, 1f, .69f);
         wallet = controls.Text("E · Use machine", 13, Color.white, 0f, .02f, .37f, .26f);
         notice = controls.Text("Random item drops", 13, Color.white, .38f, .02f, 1f, .26f);
-        info = new MachineCanvas(transform, "CaseOdds3D", new Vector3(0f, 2.65f, -0.95f), new Vector2(630, 26), .005f);
+        info = new MachineCanvas(transform, "CaseOdds3D", new Vector3(0f, 2.65f, -0.95f), new Vector2(630, 26), CaseLayout.PixelScale);
         odds = info.Text("COMMON → LEGENDARY", 14, new Color(.6f, .91f, .77f), 0, 0, 1, 1);
         ConfigureCabinet();
         ShowPreview(null);
@@ -101,20 +99,20 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
         float signY = 4.95f;
         // The cabinet is centred at half its height so its base sits on the floor. Trims and the
         // trigger below use the same centre.
-        cabinet.localPosition = new Vector3(0, cabinetHeight * .5f, 0);
-        cabinet.localScale = new Vector3(3.5f, cabinetHeight, 1.6f);
+        cabinet.localPosition = new Vector3(0, CaseLayout.CabinetHeight * .5f, 0);
+        cabinet.localScale = new Vector3(3.5f, CaseLayout.CabinetHeight, 1.6f);
         display.localPosition = new Vector3(0, displayY, -.86f);
         display.localScale = new Vector3(3.25f, 3.74f, .14f);
         marquee.localPosition = new Vector3(0, signY + .85f, 0);
         title.transform.localPosition = new Vector3(0, signY + .44f, -.92f);
         for (int side = 0; side < 2; side++) {
-            trims[side].localPosition = new Vector3((side * 2 - 1) * 1.68f, cabinetHeight * .5f, -.85f);
-            trims[side].localScale = new Vector3(.06f, cabinetHeight - .5f, .1f);
+            trims[side].localPosition = new Vector3((side * 2 - 1) * 1.68f, CaseLayout.CabinetHeight * .5f, -.85f);
+            trims[side].localScale = new Vector3(.06f, CaseLayout.CabinetHeight - .5f, .1f);
         }
         // The trigger covers the whole cabinet, with 0.1 extra height.
-        interaction.center = new Vector3(0, cabinetHeight * .5f, 0); interaction.size = new Vector3(3.6f, cabinetHeight + .1f, 2);
+        interaction.center = new Vector3(0, CaseLayout.CabinetHeight * .5f, 0); interaction.size = new Vector3(3.6f, CaseLayout.CabinetHeight + .1f, 2);
         screen.Root.localPosition = new Vector3(0, displayY, -.945f);
-        screen.Root.sizeDelta = new Vector2(630, 720);
+        screen.Root.sizeDelta = new Vector2(630, CaseLayout.WindowPixels);
         info.Root.localPosition = new Vector3(0f, signY + 0.15f, -0.95f);
     }
 
@@ -274,10 +272,10 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
                 rows[r].strip.anchoredPosition = new Vector2(GachaRules.CardOffset(630, 23, jitter[r], elapsed, rows[r].stride), 0);
                 // A row's marker takes its prize's rarity colour once that row's own elapsed time
                 // reaches the stop time.
-                if (elapsed >= 5.2f) rows[r].marker.color = Rarity(rewards[r]);
+                if (elapsed >= SpinTiming.Case) rows[r].marker.color = Rarity(rewards[r]);
             }
             // The loop ends when the overall time reaches 5.2.
-            if (t >= 5.2f) break;
+            if (t >= SpinTiming.Case) break;
             yield return null;
         }
         notice.text = rewards.Length + (state.caseCommand ? " essences · collect below" : " items · collect below");

@@ -23,22 +23,22 @@ namespace BazaarCasino
         CrabRun replay; int replayRound=-1; RaceSnapshot snapshot; float receivedAt; int replaySeed;
         internal bool ModelsReady => visuals.All(v=>v);
         internal bool ModelsUnavailable => modelFailure || NativeHermitAssets.Failed;
-        internal Vector3 InteractionPosition => transform.TransformPoint(new Vector3(0,1,-15.6f));
+        internal Vector3 InteractionPosition => transform.TransformPoint(new Vector3(0,1,LoungeLayout.BettingZ));
         internal RaceSnapshot State => snapshot;
         internal string ClockText => clock ? clock.text : "";
         internal static WorldCrabRace Create(CasinoLounge room)
         {
-            var go = new GameObject("HermitDerby"); go.transform.SetParent(room.transform,false); go.transform.localPosition=new Vector3(0,0,10);
+            var go = new GameObject("HermitDerby"); go.transform.SetParent(room.transform,false); go.transform.localPosition=new Vector3(0,0,LoungeLayout.RaceZ);
             go.layer=LayerIndex.defaultLayer.intVal; var locator=go.AddComponent<EntityLocator>(); locator.entity=go;
-            var trigger=go.AddComponent<BoxCollider>(); trigger.isTrigger=true; trigger.center=new Vector3(0,1.2f,-15.6f); trigger.size=new Vector3(6,2.4f,1.1f);
+            var trigger=go.AddComponent<BoxCollider>(); trigger.isTrigger=true; trigger.center=new Vector3(0,1.2f,LoungeLayout.BettingZ); trigger.size=new Vector3(6,2.4f,1.1f);
             var result=go.AddComponent<WorldCrabRace>(); result.Build(room); return result;
         }
         void Build(CasinoLounge room)
         {
             var dark=new Color(.13f,.18f,.2f); var sand=new Color(.37f,.31f,.21f); var gold=new Color(.94f,.74f,.3f);
-            room.Cube("DerbyTrackBase",new Vector3(0,.3f,0),new Vector3(14,.6f,29),dark,true,transform);
+            room.Cube("DerbyTrackBase",new Vector3(0,.3f,0),new Vector3(LoungeLayout.TrackWidth,.6f,29),dark,true,transform);
             room.Cube("DerbySand",new Vector3(0,.62f,0),new Vector3(13.7f,.04f,28.6f),sand,false,transform);
-            for(int i=0;i<4;i++){ float x=(i-1.5f)*3.2f; room.Cube("LaneMarker",new Vector3(x,.66f,-14.1f),new Vector3(2.8f,.03f,.22f),Colors[i],false,transform);
+            for(int i=0;i<4;i++){ float x=(i-1.5f)*LoungeLayout.LaneWidth; room.Cube("LaneMarker",new Vector3(x,.66f,-14.1f),new Vector3(2.8f,.03f,.22f),Colors[i],false,transform);
                 room.Label((i+1).ToString(),new Vector3(x,.68f,-14.1f),3f,new Vector2(2,2),Quaternion.Euler(90,0,0),transform).color=Colors[i]; }
             foreach(var x in new[]{-6.4f,-3.2f,0,3.2f,6.4f}) room.Cube("LaneDivider",new Vector3(x,.66f,0),new Vector3(.04f,.035f,28.4f),gold,false,transform);
             for(int i=0;i<16;i++) room.Cube("FinishChecker",new Vector3(-6.4f+(i+.5f)*.8f,.67f,14),new Vector3(.8f,.03f,.4f),i%2==0?Color.white:Color.black,false,transform);
@@ -46,7 +46,7 @@ namespace BazaarCasino
             room.Cube("FinishGate",new Vector3(0,6,14.8f),new Vector3(14.3f,.25f,.3f),gold,false,transform);
             scoreboard=room.Label("HERMIT DERBY",new Vector3(0,7.2f,14.8f),5f,new Vector2(17,2),Quaternion.identity,transform);
             scoreboard.gameObject.AddComponent<CasinoBillboard>();
-            var desk=room.Cube("DerbyBettingDesk",new Vector3(0,.65f,-15.6f),new Vector3(6,1.3f,.8f),dark,true,transform);
+            var desk=room.Cube("DerbyBettingDesk",new Vector3(0,.65f,LoungeLayout.BettingZ),new Vector3(6,1.3f,.8f),dark,true,transform);
             var highlight=gameObject.AddComponent<Highlight>(); highlight.targetRenderer=desk.GetComponent<Renderer>(); highlight.highlightColor=Highlight.HighlightColor.interactive;
             panel=new MachineCanvas(transform,"DerbyControls3D",new Vector3(0,1.55f,-16.07f),new Vector2(1000,430),.0058f);
             heading=panel.Text("HERMIT DERBY · HIGH STAKES",30,gold,0,.87f,1,1); clock=panel.Text("Waiting for host…",21,Color.white,0,.73f,.78f,.87f);
@@ -72,12 +72,12 @@ namespace BazaarCasino
         }
         internal void View(out Vector3 position,out Vector3 target,out float fov)
         {
-            if(BettingView) { position=transform.TransformPoint(new Vector3(0,4.8f,-22.6f)); target=transform.TransformPoint(new Vector3(0,1.5f,-15.6f)); fov=62; return; }
+            if(BettingView) { position=transform.TransformPoint(new Vector3(0,4.8f,-22.6f)); target=transform.TransformPoint(new Vector3(0,1.5f,LoungeLayout.BettingZ)); fov=62; return; }
             if(Overview) { position=transform.TransformPoint(new Vector3(0,15.2f,0)); target=transform.TransformPoint(new Vector3(0,.6f,.01f)); fov=108; return; }
             // During the race the camera follows the midpoint between the leading and trailing
             // crab; the clamp keeps its z between -18 and 15 so it stays over the track.
             if(ModelsReady) { float center=(crabs.Min(c=>c.localPosition.z)+crabs.Max(c=>c.localPosition.z))*.5f; position=transform.TransformPoint(new Vector3(12,8,Mathf.Clamp(center-4,-18,15))); target=transform.TransformPoint(new Vector3(0,1.3f,center+1)); fov=68; return; }
-            position=transform.TransformPoint(new Vector3(0,4.8f,-22.6f)); target=transform.TransformPoint(new Vector3(0,1.5f,-15.6f)); fov=62;
+            position=transform.TransformPoint(new Vector3(0,4.8f,-22.6f)); target=transform.TransformPoint(new Vector3(0,1.5f,LoungeLayout.BettingZ)); fov=62;
         }
         internal void Receive(RaceSnapshot state)
         {
@@ -106,7 +106,7 @@ namespace BazaarCasino
                     // Lanes sit 3.2 apart around zero: lane 0 at -4.8, lane 3 at 4.8, matching the
                     // lane markers built in Build; z starts at -14 and advances by the sampled
                     // position.
-                    crabs[i].localPosition=new Vector3((i-1.5f)*3.2f,.66f,-14+motion.position);
+                    crabs[i].localPosition=new Vector3((i-1.5f)*LoungeLayout.LaneWidth,.66f,-14+motion.position);
                     visuals[i].Sample(motion); bool won=snapshot?.phase==2 && snapshot.winner==i;
                     flags[i].transform.localScale=new Vector3(.35f,.12f,.35f)*(won?1.4f+Mathf.Sin(Time.unscaledTime*8)*.2f:1f);
                 }

@@ -267,7 +267,7 @@ namespace BazaarCasino
             float start = Time.unscaledTime - Mathf.Clamp(elapsed, 0f, 10f);
             // 3.8 seconds is longer than the slowest reel's 3.7 seconds, so every reel has come to
             // rest before the loop ends.
-            while (Time.unscaledTime - start < 3.8f)
+            while (Time.unscaledTime - start < SpinTiming.Reels)
             {
                 float age = Time.unscaledTime - start;
                 // The lever pulls down over 0.25 seconds and springs back over the next 0.4. For
@@ -317,7 +317,7 @@ namespace BazaarCasino
             spinning = false;
             // For a late joiner, the celebration phase starts from the time already spent past 3.8
             // seconds, and is skipped entirely if more than 2.4 seconds have gone by.
-            for (float overall = Mathf.Max(0f, Time.unscaledTime - start - 3.8f); overall < 2.4f;
+            for (float overall = Mathf.Max(0f, Time.unscaledTime - start - SpinTiming.Reels); overall < SpinTiming.Celebration;
                  overall += Time.unscaledDeltaTime)
             {
                 winLight.intensity = net > 0 ? 1f + 3f * Mathf.Abs(Mathf.Sin(overall * 12f)) : .8f;

@@ -464,7 +464,7 @@ namespace BazaarCasino
             state=snapshot;
             // The spin is rebuilt from the seed once per round, as soon as the phase leaves
             // betting, so every client replays the same ball path from the shared seed.
-            if (Kind==TableKind.Roulette && snapshot.phase!=0 && replayRound!=snapshot.round)
+            if (Kind==TableKind.Roulette && snapshot.phase!=TablePhase.Betting && replayRound!=snapshot.round)
             { replay=new RouletteSpin(snapshot.spinSeed); replayRound=snapshot.round; }
             if (!changed)
                 return;
@@ -491,7 +491,7 @@ namespace BazaarCasino
                 }
                 // In the betting phase any cards set above are removed again, so the felt stays
                 // empty until dealing starts.
-                if (snapshot.phase==0) ClearCards();
+                if (snapshot.phase==TablePhase.Betting) ClearCards();
             }
             DrawChips(snapshot);
             // celebratedRound makes the win effect fire once per round, even though results-phase
@@ -602,7 +602,7 @@ namespace BazaarCasino
                 else
                 {
                     // Preview bets replace the owner's server bets only during the betting phase.
-                    RouletteBet[] bets=previewBets!=null && seat.id==previewOwner && snapshot.phase==0 ? previewBets : seat.bets;
+                    RouletteBet[] bets=previewBets!=null && seat.id==previewOwner && snapshot.phase==TablePhase.Betting ? previewBets : seat.bets;
                     foreach (RouletteBet bet in bets ?? Array.Empty<RouletteBet>())
                     {
                         // Each chip is offset by slot, so chips from different seats on the same
@@ -624,11 +624,11 @@ namespace BazaarCasino
             // The countdown is extrapolated from the last snapshot with unscaled time, so it keeps
             // running between snapshots and never goes below zero.
             float remaining=Mathf.Max(0,state.remaining-(Time.unscaledTime-receivedAt));
-            string status=state.phase==0 ? (remaining>0 ? "Bets close in "+Mathf.CeilToInt(remaining)+"s" : "E to join • Gold wagers") :
+            string status=state.phase==TablePhase.Betting ? (remaining>0 ? "Bets close in "+Mathf.CeilToInt(remaining)+"s" : "E to join • Gold wagers") :
                 state.phase==TablePhase.Playing ? (Kind==TableKind.Roulette ? "Ball spinning…" : "Turn: "+state.seats.FirstOrDefault(s=>s.id==state.turn)?.name+" · "+Mathf.CeilToInt(remaining)+"s") :
                 (Kind==TableKind.Roulette ? "RESULT: "+state.number+" • Next round soon" : "Round complete • Next round soon");
             title.text=(Kind==TableKind.Blackjack?"BLACKJACK":"ROULETTE")+"\n"+status;
-            if (Kind!=TableKind.Roulette || replay==null || state.phase==0) { if (ball) ball.gameObject.SetActive(false); return; }
+            if (Kind!=TableKind.Roulette || replay==null || state.phase==TablePhase.Betting) { if (ball) ball.gameObject.SetActive(false); return; }
             ball.gameObject.SetActive(true);
             // In the results phase the replay is pinned to its last frame, so the ball rests in
             // the winning pocket however long the phase lasts.
