@@ -119,10 +119,10 @@ internal sealed class CasinoSeat : MonoBehaviour, ICameraStateProvider
     {
         var motor = body.characterMotor;
         var rigMotor = body.GetComponent<RigidbodyMotor>();
-        var body3d = rigMotor && rigMotor.rigid ? rigMotor.rigid : body.GetComponent<Rigidbody>();
+        var rigid = rigMotor && rigMotor.rigid ? rigMotor.rigid : body.GetComponent<Rigidbody>();
         float floor = 0f;
         foreach (var collider in body.GetComponentsInChildren<Collider>()) if (collider && collider.enabled && !collider.isTrigger
-            && (!body3d || collider.attachedRigidbody == body3d)) floor = Mathf.Max(floor, body.transform.position.y - collider.bounds.min.y);
+            && (!rigid || collider.attachedRigidbody == rigid)) floor = Mathf.Max(floor, body.transform.position.y - collider.bounds.min.y);
         return SeatPlacement.RootHeight(motor ? motor.capsuleHeight : 0f, floor);
     }
     private readonly Dictionary<Transform, Quaternion> bones = new();

@@ -52,7 +52,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
     void StopBazaarWallet() => On.RoR2.ConvertPlayerMoneyToExperience.FixedUpdate -= PreserveBazaarGold;
     ConfigEntry<int> minBet, maxBet;
     ConfigEntry<float> loungeBrightness;
-    ConfigEntry<KeyCode> openKey;
+    ConfigEntry<KeyCode> closeKey;
     ConfigEntry<bool> scaledPrices;
     ConfigEntry<int> requestMessageId;
     CasinoUI ui;
@@ -88,7 +88,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
     readonly Dictionary<uint, SeatAnchor> seatAnchors = new();
     readonly Dictionary<uint, CasinoSeat> seatedBodies = new();
     internal float LoungeBrightness => loungeBrightness.Value;
-    internal KeyCode OpenKey => openKey.Value;
+    internal KeyCode CloseKey => closeKey.Value;
     CasinoLounge lounge;
     SharedBlackjack blackjackTable = new();
     SharedRoulette rouletteTable = new();
@@ -120,7 +120,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         SceneDirector.onPrePopulateSceneServer += PrepareSceneDirector;
         SceneManager.sceneLoaded += PrepareLoadedScene;
         spawnDealer = Config.Bind("Dealer", "Enabled", true, "Spawn an item broker inside the Casino Lounge.");
-        On.RoR2.Interactor.AttemptInteraction += InteractWithDealer;
+        On.RoR2.Interactor.AttemptInteraction += InteractWithCasino;
         On.RoR2.PlayerCharacterMasterController.Update += SuppressSeatUpdate;
         On.RoR2.PlayerCharacterMasterController.FixedUpdate += SuppressSeatFixedUpdate;
         On.RoR2.EntityStateMachine.ManagedUpdate += SuppressSeatStateUpdate;
@@ -144,7 +144,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         loungeBrightness = Config.Bind("Lighting", "Brightness", 1.30f,
             new ConfigDescription("Local lounge ambient/fill brightness; no shadow cost. Applied only to lounge camera renders.",
                 new AcceptableValueRange<float>(0.30f, 3f)));
-        openKey = Config.Bind("Controls", "OpenCasino", KeyCode.F6,
+        closeKey = Config.Bind("Controls", "OpenCasino", KeyCode.F6,
             "Close the active casino interface. Open tables, slot machines and the broker with E.");
         requestMessageId = Config.Bind("Network", "MessageId", 28061,
             new ConfigDescription("Reserved request message ID; replies use ID+1. Same value required on all players. Change only if another mod conflicts.",
@@ -196,7 +196,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         // Outside the Bazaar the host limits are forgotten. Until the host replies again, the
         // wager bounds come from the local config.
         if (!InBazaar) { ui.Close(); State = null; Waiting = false; serverMinimum = serverMaximum = 0; return; }
-        if (Input.GetKeyDown(openKey.Value)) ui.Toggle();
+        if (Input.GetKeyDown(closeKey.Value)) ui.CloseFromKey();
         // After 6 s without a reply the wait guard is cleared so Send works again. Every waiting
         // interface is then told the request timed out.
         if (Waiting && Time.unscaledTime - requestStarted > 6f) {
@@ -233,7 +233,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
     /// The casino takes priority over native interaction. Race, case, slot, door, table and dealer
     /// targets never reach orig.
     /// </summary>
-    void InteractWithDealer(On.RoR2.Interactor.orig_AttemptInteraction orig, Interactor self, GameObject target) {
+    void InteractWithCasino(On.RoR2.Interactor.orig_AttemptInteraction orig, Interactor self, GameObject target) {
         // The casino overlay is a modal interaction surface while open: the local
         // player's interactions with casino objects are ignored until it closes.
         if (ui && self && LocalMaster && self.gameObject == LocalMaster.GetBodyObject() &&
@@ -411,7 +411,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         SceneManager.sceneLoaded -= PrepareLoadedScene;
         StopBazaarWallet();
         StopScenePreparation();
-        On.RoR2.Interactor.AttemptInteraction -= InteractWithDealer;
+        On.RoR2.Interactor.AttemptInteraction -= InteractWithCasino;
         On.RoR2.PlayerCharacterMasterController.Update -= SuppressSeatUpdate;
         On.RoR2.PlayerCharacterMasterController.FixedUpdate -= SuppressSeatFixedUpdate;
         On.RoR2.EntityStateMachine.ManagedUpdate -= SuppressSeatStateUpdate;
@@ -839,16 +839,16 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         var seat = body ? body.GetComponent<CasinoSeat>() : null;
         if (seat && seat.IsSeated) { seat.ClearInput(); return; }
         // While a casino screen is open, the local body's input is wiped too.
-        if (ui && (ui.IsAnyCasinoOpen || ui.InteractionBlocked) && self.master == LocalMaster) ClearSlotInput(body);
+        if (ui && (ui.IsAnyCasinoOpen || ui.InteractionBlocked) && self.master == LocalMaster) ClearBodyInput(body);
     }
     void SuppressSeatFixedUpdate(On.RoR2.PlayerCharacterMasterController.orig_FixedUpdate orig, PlayerCharacterMasterController self) {
         orig(self);
         var body = self.master ? self.master.GetBody() : null;
         var seat = body ? body.GetComponent<CasinoSeat>() : null;
         if (seat && seat.IsSeated) { seat.ClearInput(); return; }
-        if (ui && (ui.IsAnyCasinoOpen || ui.InteractionBlocked) && self.master == LocalMaster) ClearSlotInput(body);
+        if (ui && (ui.IsAnyCasinoOpen || ui.InteractionBlocked) && self.master == LocalMaster) ClearBodyInput(body);
     }
-    static void ClearSlotInput(CharacterBody body) {
+    static void ClearBodyInput(CharacterBody body) {
         if (!body || !body.inputBank) return;
         var input = body.inputBank;
         input.moveVector = Vector3.zero;
@@ -1108,16 +1108,16 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
                     blackjackTable.Bet(id, staked, now);
                 } else {
                     if (!rouletteTable.CanBet(id)) return "Betting is closed.";
-                    int previous = rouletteTable.Find(id).wager, invalidTotal = 0;
+                    int previous = rouletteTable.Find(id).wager, total = 0;
                     var bets = request.bets ?? Array.Empty<RouletteBet>();
                     // Wallet plus the current stake, clamped to uint.MaxValue.
                     uint maximum = (uint)Math.Min(uint.MaxValue, (ulong)master.money + (ulong)(uint)previous);
                     if (request.allIn && bets.Length == 0) return "All In requires a positive wager.";
                     // With no chips the total stays 0, which clears the player's roulette stake
                     // and refunds it.
-                    if (bets.Length != 0 && !RouletteBets.Validate(bets, MinimumBet, MaximumBet, maximum, out invalidTotal, request.allIn)) return "Invalid chips, total wager, or insufficient gold.";
-                    AdjustReservedGold(master, previous, invalidTotal);
-                    rouletteTable.Bet(id, bets, invalidTotal, now);
+                    if (bets.Length != 0 && !RouletteBets.Validate(bets, MinimumBet, MaximumBet, maximum, out total, request.allIn)) return "Invalid chips, total wager, or insufficient gold.";
+                    AdjustReservedGold(master, previous, total);
+                    rouletteTable.Bet(id, bets, total, now);
                 }
             } else if (request.action == ActionKind.TableStart) {
                 var seats = kind == TableKind.Blackjack ? blackjackTable.seats : rouletteTable.seats;
@@ -1156,10 +1156,10 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         foreach (var p in rouletteTable.TakePayments()) { var master = FindMaster(p.id); if (master) Credit(master, p.payout); }
     }
     TableSnapshot MakeSnapshot(TableKind kind, WorldTable table) {
-        double now = Time.unscaledTime; bool black = kind == TableKind.Blackjack;
-        var phase = black ? blackjackTable.phase : rouletteTable.phase;
+        double now = Time.unscaledTime; bool blackjack = kind == TableKind.Blackjack;
+        var phase = blackjack ? blackjackTable.phase : rouletteTable.phase;
         var pos = table.transform.position;
-        var snapshot = black ? TableSnapshots.Blackjack(blackjackTable) : TableSnapshots.Roulette(rouletteTable);
+        var snapshot = blackjack ? TableSnapshots.Blackjack(blackjackTable) : TableSnapshots.Roulette(rouletteTable);
         foreach (var seat in snapshot.seats) {
             seat.seated = joinedTables.TryGetValue(seat.id, out var joined) && joined == kind;
             var master = FindMaster(seat.id); var body = master ? master.GetBody() : null;
@@ -1171,9 +1171,9 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
             if (seat.seated && standingPositions.TryGetValue(seat.id, out var stand)) { seat.returnX = stand.x; seat.returnY = stand.y; seat.returnZ = stand.z; }
         }
         snapshot.revision = tableRevision; snapshot.sceneId = Stage.instance ? Stage.instance.netId.Value : 0;
-        snapshot.remaining = (float)Math.Max(0, (black ? blackjackTable.deadline : rouletteTable.deadline) - now);
+        snapshot.remaining = (float)Math.Max(0, (blackjack ? blackjackTable.deadline : rouletteTable.deadline) - now);
         // Elapsed time is sent only for roulette outside betting. Blackjack always sends 0.
-        snapshot.elapsed = black || phase == TablePhase.Betting ? 0 : (float)(now - rouletteTable.started);
+        snapshot.elapsed = blackjack || phase == TablePhase.Betting ? 0 : (float)(now - rouletteTable.started);
         snapshot.x = pos.x; snapshot.y = pos.y; snapshot.z = pos.z; snapshot.yaw = table.transform.eulerAngles.y;
         if (lounge) {
             snapshot.lounge = true;

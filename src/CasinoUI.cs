@@ -61,7 +61,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         machine.SetFocus(true);
         caseMessage = null;
         machine.Preview(State);
-        AttachSlotCamera();
+        AttachMachineCamera();
         Plugin.Send(ActionKind.State, 0);
     }
 
@@ -80,7 +80,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             Close();
             return;
         }
-        AttachSlotCamera();
+        AttachMachineCamera();
         var state = State;
         bool openable = state is { caseEnabled: true, casePrice: > 0 } && state.caseWeights?.Sum() > 0 && !activeCase.IsOpening && !Plugin.Waiting;
         var camera = CasinoBillboard.ViewCamera;
@@ -124,7 +124,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
     CasinoPlugin Plugin => CasinoPlugin.Instance;
     CasinoState State => Plugin?.State;
 
-    internal void Toggle()
+    internal void CloseFromKey()
     {
         if (IsOpen || tablePanel && tablePanel.activeSelf) Close();
     }
@@ -228,9 +228,9 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
     internal int EscapeConsumedFrame { get; private set; } = -1;
     readonly InteractionReleaseGate interactionGate = new();
     readonly Dictionary<Renderer, bool> machineAvatarRenderers = new();
-    readonly List<CameraRigController> slotCameras = new();
+    readonly List<CameraRigController> machineCameras = new();
     bool slotAllIn;
-    CharacterModel slotModel;
+    CharacterModel machineModel;
     string slotResponse = "Click lever to spin";
 
     GameObject tablePanel;
@@ -1200,7 +1200,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         slotResponse = "Click lever to spin";
         slotPanel.SetActive(true);
         machine.SetFocus(true);
-        AttachSlotCamera();
+        AttachMachineCamera();
         Plugin.Send(ActionKind.State, 0);
     }
 
@@ -1223,9 +1223,9 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         // The model's invisibility count is raised here and lowered once in CloseSlotOverlay; the
         // two calls must stay paired.
         var body = CasinoPlugin.LocalMaster ? CasinoPlugin.LocalMaster.GetBody() : null;
-        slotModel = body && body.modelLocator && body.modelLocator.modelTransform
+        machineModel = body && body.modelLocator && body.modelLocator.modelTransform
             ? body.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
-        if (slotModel) slotModel.invisibilityCount++;
+        if (machineModel) machineModel.invisibilityCount++;
         // Reversibly mute every renderer below the actor. This prevents a
         // faded/shadowed duplicate from remaining visible if the vanilla
         // invisibility path later skips a renderer.
@@ -1262,14 +1262,14 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         if (IsSlotFocused) slotResponse = "Host did not respond. Reopen machine.";
     }
 
-    void AttachSlotCamera()
+    void AttachMachineCamera()
     {
         var body = CasinoPlugin.LocalMaster ? CasinoPlugin.LocalMaster.GetBody() : null;
         foreach (var rig in CameraRigController.readOnlyInstancesList)
-            if (rig && body && rig.targetBody == body && !slotCameras.Contains(rig) && !rig.hasOverride)
+            if (rig && body && rig.targetBody == body && !machineCameras.Contains(rig) && !rig.hasOverride)
             {
                 rig.SetOverrideCam(this, .35f);
-                slotCameras.Add(rig);
+                machineCameras.Add(rig);
             }
     }
 
@@ -1279,7 +1279,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         var body = CasinoPlugin.LocalMaster ? CasinoPlugin.LocalMaster.GetBody() : null;
         if (!CasinoPlugin.InBazaar || !activeSlotMachine || !body || !body.healthComponent || !body.healthComponent.alive || SceneExitController.isRunning)
         { Close(); return; }
-        AttachSlotCamera();
+        AttachMachineCamera();
         bool busy = activeSlotMachine.IsSpinning || Plugin.Waiting || WagerDialogOpen;
         // While All In is on, the bet follows the wallet each frame, but only while the wallet is
         // within 1..MaximumBet; otherwise the last amount is kept and the pull is refused.
@@ -1315,16 +1315,16 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
 
     void CloseSlotOverlay()
     {
-        foreach (var rig in slotCameras)
+        foreach (var rig in machineCameras)
             if (rig && rig.IsOverrideCam(this)) rig.SetOverrideCam(null, .35f);
-        slotCameras.Clear();
+        machineCameras.Clear();
         // Each renderer's own saved flag is restored instead of a blanket true, so renderers that
         // were hidden before stay hidden.
         foreach (var original in machineAvatarRenderers)
             if (original.Key) original.Key.forceRenderingOff = original.Value;
         machineAvatarRenderers.Clear();
         // The count is clamped at zero in case other code already lowered it.
-        if (slotModel) { slotModel.invisibilityCount = Mathf.Max(0, slotModel.invisibilityCount - 1); slotModel = null; }
+        if (machineModel) { machineModel.invisibilityCount = Mathf.Max(0, machineModel.invisibilityCount - 1); machineModel = null; }
         if (slotPanel) { ReleaseCasinoFocus(slotPanel); slotPanel.SetActive(false); }
         if (activeSlotMachine) activeSlotMachine.SetFocus(false);
         activeSlotMachine = null;
@@ -1391,7 +1391,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             Anchors(raceViewStatus.rectTransform, .18f, .845f, .82f, .9f);
         }
         raceWager = Math.Max(machine.State?.minimum ?? 10, raceWager); raceMessage = null;
-        HideMachineAvatar(); racePanel.SetActive(true); AttachSlotCamera();
+        HideMachineAvatar(); racePanel.SetActive(true); AttachMachineCamera();
     }
 
     internal void RaceResponse(string message)
@@ -1407,7 +1407,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         var master = CasinoPlugin.LocalMaster; var body = master ? master.GetBody() : null;
         if (!CasinoPlugin.InBazaar || !body || !body.healthComponent || !body.healthComponent.alive || SceneExitController.isRunning)
         { Close(); return; }
-        AttachSlotCamera();
+        AttachMachineCamera();
         var state = activeRace.State;
         if (Input.GetKeyDown(KeyCode.F7)) ToggleRaceView();
         int minimum = state?.minimum ?? 10, maximum = Math.Max(minimum, state?.maximum ?? 100000);
@@ -1810,11 +1810,11 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         // has been split.
         bool canSplit = firstTwo && !hasSecondHand && activeCards[0] % 13 == activeCards[1] % 13;
         // After splitting aces, double is turned off.
-        bool canSplitAces = hasSecondHand && mine.cards[0] % 13 == 0;
+        bool splitAces = hasSecondHand && mine.cards[0] % 13 == 0;
         TableButton(tableFrame, "Hit", .81f, .325f, .93f, .38f, () => TableAction(ActionKind.TableHit), canPlay, false, true);
         TableButton(tableFrame, "Stand", .81f, .26f, .93f, .315f, () => TableAction(ActionKind.TableStand), canPlay);
         TableButton(tableFrame, "Double +" + activeWager, .81f, .195f, .93f, .25f, () => TableAction(ActionKind.TableDouble),
-            canPlay && firstTwo && !canSplitAces && CasinoPlugin.LocalMaster.money >= (uint)activeWager);
+            canPlay && firstTwo && !splitAces && CasinoPlugin.LocalMaster.money >= (uint)activeWager);
         TableButton(tableFrame, "Split +" + activeWager, .81f, .13f, .93f, .185f, () => TableAction(ActionKind.TableSplit),
             canPlay && canSplit && CasinoPlugin.LocalMaster.money >= (uint)activeWager);
         if (snapshot.phase == TablePhase.Results)
