@@ -1292,7 +1292,7 @@ public sealed class CasinoPlugin : BaseUnityPlugin {
         foreach (var hud in RoR2.UI.HUD.readOnlyInstanceList) {
             if (!hud || hud.localUserViewer?.cachedMaster != local) continue;
             // The HUD counter is pushed manually while a casino screen keeps it disabled.
-            if (hud.moneyText && !((Behaviour)hud.moneyText).isActiveAndEnabled) { hud.moneyText.targetValue = (int)local.money; hud.moneyText.Update(); }
+            if (hud.moneyText && !hud.moneyText.isActiveAndEnabled) { hud.moneyText.targetValue = (int)local.money; hud.moneyText.Update(); }
         }
     }
     /// <summary>

@@ -224,7 +224,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
     int[] shownPlayer = Array.Empty<int>(), shownDealer = Array.Empty<int>();
     readonly List<RouletteBet> chips = new();
     readonly List<ReelView> reels = new();
-    readonly List<Tuple<int, int, int>> chipHistory = new();
+    readonly List<(int choice, int number, int amount)> chipHistory = new();
     internal int EscapeConsumedFrame { get; private set; } = -1;
     readonly InteractionReleaseGate interactionGate = new();
     readonly Dictionary<Renderer, bool> machineAvatarRenderers = new();
@@ -244,7 +244,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
     TextMeshProUGUI tableClock, tableNotice, tableWallet, tableHover;
     readonly Dictionary<string, int> sharedCardValues = new();
     readonly Dictionary<string, Image> sharedCardImages = new();
-    readonly List<Tuple<Button, bool, bool>> sharedButtons = new();
+    readonly List<(Button button, bool enabled, bool local)> sharedButtons = new();
 
     void OpenFocusedPanel()
     {
@@ -717,7 +717,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         if (animating || Plugin.Waiting || chipHistory.Count == 0) return;
         var last = chipHistory[chipHistory.Count - 1];
         chipHistory.RemoveAt(chipHistory.Count - 1);
-        RemoveChip(last.Item1, last.Item2, last.Item3);
+        RemoveChip(last.choice, last.number, last.amount);
         DrawPage();
     }
 
@@ -748,11 +748,11 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             if (animating || Plugin.Waiting) return;
             // Right-click undoes this spot's latest chip, and removes that exact entry from
             // history so Undo stays in step.
-            int index = chipHistory.FindLastIndex(c => c.Item1 == choice && c.Item2 == number);
+            int index = chipHistory.FindLastIndex(c => c.choice == choice && c.number == number);
             if (index < 0) return;
             var entry = chipHistory[index];
             chipHistory.RemoveAt(index);
-            RemoveChip(choice, number, entry.Item3);
+            RemoveChip(choice, number, entry.amount);
             DrawPage();
         };
         var placed = chips.FirstOrDefault(c => c.choice == choice && c.number == number);
@@ -782,7 +782,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         var chip = chips.FirstOrDefault(c => c.choice == choice && c.number == number);
         if (chip == null) chips.Add(chip = new RouletteBet { choice = choice, number = number });
         chip.amount += bet;
-        chipHistory.Add(Tuple.Create(choice, number, bet));
+        chipHistory.Add((choice, number, bet));
         DrawPage();
         // The redraw rebuilds every spot, so the new chip is found by its "Spot_choice_number"
         // name to animate it.
@@ -1546,10 +1546,9 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
             { draftDirty = true; nextDraftSubmit = Time.unscaledTime + .35f; }
             else draftDirty = false;
         }
-        var shared = Plugin.Snapshot(selectedTable);
-        if (selectedTable == TableKind.Blackjack && message == "Table updated." && shared?.phase == TablePhase.Betting)
-            tableMessage = "Gold on table: " + (shared.seats.FirstOrDefault(s => s.id == MyId)?.wager ?? 0).ToString("N0") + " · Add more until betting closes";
         var snapshot = Plugin.Snapshot(selectedTable);
+        if (selectedTable == TableKind.Blackjack && message == "Table updated." && snapshot?.phase == TablePhase.Betting)
+            tableMessage = "Gold on table: " + (snapshot.seats.FirstOrDefault(s => s.id == MyId)?.wager ?? 0).ToString("N0") + " · Add more until betting closes";
         // Blackjack is treated as in progress only when this snapshot revision has already been
         // drawn, so a new server state still triggers a full redraw.
         bool blackjackInProgress = selectedTable == TableKind.Blackjack && snapshot != null &&
@@ -1561,7 +1560,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         {
             if (tableNotice) tableNotice.text = tableMessage;
             foreach (var state in sharedButtons)
-                if (state.Item1) state.Item1.interactable = state.Item2 && (state.Item3 || !Plugin.Waiting);
+                if (state.button) state.button.interactable = state.enabled && (state.local || !Plugin.Waiting);
         }
         else DrawTableControls();
     }
@@ -1703,7 +1702,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         tableMessage = message ?? "Processing…";
         if (tableNotice) tableNotice.text = tableMessage;
         Plugin.Send(action, wager, 0, 0, null, selectedTable);
-        foreach (var state in sharedButtons) if (state.Item1) state.Item1.interactable = state.Item2 && (state.Item3 || !Plugin.Waiting);
+        foreach (var state in sharedButtons) if (state.button) state.button.interactable = state.enabled && (state.local || !Plugin.Waiting);
     }
 
     void DrawTableControls()
@@ -1903,7 +1902,7 @@ internal sealed class CasinoUI : MonoBehaviour, ICameraStateProvider
         var image = rect.gameObject.AddComponent<Image>(); image.color = new Color(.08f, .14f, .18f, .9f);
         var button = rect.gameObject.AddComponent<Button>(); button.targetGraphic = image;
         button.interactable = enabled && (local || !Plugin.Waiting); button.onClick.AddListener(() => action());
-        sharedButtons.Add(Tuple.Create(button, enabled, local));
+        sharedButtons.Add((button, enabled, local));
         var label = Label(rect, text, 21, Color.white); Anchors(label.rectTransform, .055f, .06f, .945f, .94f);
         label.enableWordWrapping = false; label.enableAutoSizing = true; label.fontSizeMin = 14; label.fontSizeMax = 21;
         TableButtonStyle.Apply(button, image, label, primary);

@@ -1,70 +1,67 @@
 using System.Collections.Generic;
-using Color = UnityEngine.Color;
-using TextAlignmentOptions = TMPro.TextAlignmentOptions;
-using TMP_FontAsset = TMPro.TMP_FontAsset;
-using TMP_Settings = TMPro.TMP_Settings;
-using TMP_Text = TMPro.TMP_Text;
-using TextMeshProUGUI = TMPro.TextMeshProUGUI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 
 namespace BazaarCasino {
     /// <summary>Precisely placed TMP text/buttons inside one authored rectangle.</summary>
     internal sealed class MachineCanvas {
-        internal readonly UnityEngine.RectTransform Root;
+        internal readonly RectTransform Root;
         readonly TMP_FontAsset font;
         readonly List<Control> controls = new List<Control>();
-        internal MachineCanvas(UnityEngine.Transform parent, string name, UnityEngine.Vector3 position,
-            UnityEngine.Vector2 size, float scale) {
-            Root = Rect(parent, name); Root.localPosition = position; Root.localScale = UnityEngine.Vector3.one * scale;
-            Root.sizeDelta = size; Root.gameObject.AddComponent<UnityEngine.Canvas>().renderMode = UnityEngine.RenderMode.WorldSpace;
+        internal MachineCanvas(Transform parent, string name, Vector3 position,
+            Vector2 size, float scale) {
+            Root = Rect(parent, name); Root.localPosition = position; Root.localScale = Vector3.one * scale;
+            Root.sizeDelta = size; Root.gameObject.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             // Reuses a font already in the parent hierarchy when there is one, falling back to the
             // TMP default.
             font = parent.GetComponentInChildren<TMP_Text>(true)?.font ?? TMP_Settings.defaultFontAsset;
         }
-        internal static UnityEngine.RectTransform Rect(UnityEngine.Transform parent, string name) {
-            var rect = new UnityEngine.GameObject(name, typeof(UnityEngine.RectTransform)).transform as UnityEngine.RectTransform;
-            rect.SetParent(parent, worldPositionStays: false); rect.pivot=new UnityEngine.Vector2(.5f,.5f);
-            rect.anchorMin=rect.anchorMax=new UnityEngine.Vector2(.5f,.5f); return rect;
+        internal static RectTransform Rect(Transform parent, string name) {
+            var rect = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
+            rect.SetParent(parent, worldPositionStays: false); rect.pivot=new Vector2(.5f,.5f);
+            rect.anchorMin=rect.anchorMax=new Vector2(.5f,.5f); return rect;
         }
-        internal static void Place(UnityEngine.RectTransform rect, float x0, float y0, float x1, float y1) {
-            rect.anchorMin=new UnityEngine.Vector2(x0,y0); rect.anchorMax=new UnityEngine.Vector2(x1,y1);
+        internal static void Place(RectTransform rect, float x0, float y0, float x1, float y1) {
+            rect.anchorMin=new Vector2(x0,y0); rect.anchorMax=new Vector2(x1,y1);
             // Zero offsets make the rectangle span its anchors exactly, so x0..x1 and y0..y1 are
             // fractions of the parent.
-            rect.offsetMin=rect.offsetMax=UnityEngine.Vector2.zero;
+            rect.offsetMin=rect.offsetMax=Vector2.zero;
         }
-        internal TextMeshProUGUI Text(UnityEngine.Transform parent, string value, float size, Color color,
+        internal TextMeshProUGUI Text(Transform parent, string value, float size, Color color,
             TextAlignmentOptions alignment = TextAlignmentOptions.Center) {
             var text = Rect(parent, "Cabinet text").gameObject.AddComponent<TextMeshProUGUI>();
             CasinoText.Bind(text);
             text.font=font; text.text=value; text.fontSize=size; text.color=color; text.alignment=alignment;
             // Text never takes raycasts; hits come from Hover's own plane test, not UI events.
             text.raycastTarget=false; text.enableWordWrapping=false;
-            text.overflowMode=TMPro.TextOverflowModes.Ellipsis; return text;
+            text.overflowMode=TextOverflowModes.Ellipsis; return text;
         }
         internal TextMeshProUGUI Text(string value, float size, Color color, float x0, float y0, float x1, float y1) {
             var text=Text(Root,value,size,color); Place(text.rectTransform,x0,y0,x1,y1); return text;
         }
         internal TextMeshProUGUI Button(int id, string caption, float size, float x0, float y0, float x1, float y1) {
             var rect=Rect(Root,"Cabinet control "+id); Place(rect,x0,y0,x1,y1);
-            var image=rect.gameObject.AddComponent<UnityEngine.UI.Image>();
+            var image=rect.gameObject.AddComponent<Image>();
             // Images are not raycast targets either, so buttons respond only through Hover.
             image.color=new Color(.07f,.1f,.13f,.98f); image.raycastTarget=false;
-            var outline=rect.gameObject.AddComponent<UnityEngine.UI.Outline>();
+            var outline=rect.gameObject.AddComponent<Outline>();
             outline.effectColor=Color.white;
-            outline.effectDistance=new UnityEngine.Vector2(1,-1);
+            outline.effectDistance=new Vector2(1,-1);
             // The outline acts as the hover highlight and starts hidden.
             outline.enabled=false;
             var label=Text(rect,caption,size,Color.white); Place(label.rectTransform,.025f,.025f,.975f,.975f);
             controls.Add(new Control { id=id, rect=rect, image=image, label=label, outline=outline }); return label;
         }
         /// <summary>Returns a responsive cabinet-aperture control at the camera ray.</summary>
-        internal int Hover(UnityEngine.Ray ray, bool enabled, bool allowExit=false) {
+        internal int Hover(Ray ray, bool enabled, bool allowExit=false) {
             int hovered=-1;
             // When input is disabled, control 4 alone can still be hovered if allowExit is set.
             if (enabled || allowExit) {
-                var plane=new UnityEngine.Plane(Root.forward,Root.position);
+                var plane=new Plane(Root.forward,Root.position);
                 // Only hits in front of the camera and closer than 20 units count.
                 if (plane.Raycast(ray,out float distance) && distance>0 && distance<20) {
-                    UnityEngine.Vector3 point=ray.GetPoint(distance);
+                    Vector3 point=ray.GetPoint(distance);
                     var root=Root.rect;
                     // The point must fall inside the whole canvas before individual controls are
                     // tested; the first matching control in insertion order wins.
@@ -87,6 +84,6 @@ namespace BazaarCasino {
             }
             return hovered;
         }
-        sealed class Control { internal int id; internal UnityEngine.RectTransform rect; internal UnityEngine.UI.Image image; internal TextMeshProUGUI label; internal UnityEngine.UI.Outline outline; }
+        sealed class Control { internal int id; internal RectTransform rect; internal Image image; internal TextMeshProUGUI label; internal Outline outline; }
     }
 }

@@ -1,45 +1,19 @@
 using System;
 using System.Linq;
-using Rect = UnityEngine.Rect;
-using Vector2 = UnityEngine.Vector2;
-using Vector3 = UnityEngine.Vector3;
-using AnimationClip = UnityEngine.AnimationClip;
-using AnimationClipPlayable = UnityEngine.Animations.AnimationClipPlayable;
-using AnimationMixerPlayable = UnityEngine.Animations.AnimationMixerPlayable;
-using AnimationPlayableOutput = UnityEngine.Animations.AnimationPlayableOutput;
-using Animator = UnityEngine.Animator;
-using AnimatorCullingMode = UnityEngine.AnimatorCullingMode;
-using Bounds = UnityEngine.Bounds;
-using AsyncOperationStatus = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus;
-using AsyncOperationHandle = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.GameObject>;
-using AsyncOperationHandleController = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.RuntimeAnimatorController>;
-using AsyncOperationHandleMaterial = UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<UnityEngine.Material>;
-using DirectorUpdateMode = UnityEngine.Playables.DirectorUpdateMode;
-using GameObject = UnityEngine.GameObject;
-using Material = UnityEngine.Material;
-using MonoBehaviour = UnityEngine.MonoBehaviour;
-using Playable = UnityEngine.Playables.Playable;
-using PlayableExtensions = UnityEngine.Playables.PlayableExtensions;
-using PlayableGraph = UnityEngine.Playables.PlayableGraph;
-using PlayableOutputExtensions = UnityEngine.Playables.PlayableOutputExtensions;
-using Quaternion = UnityEngine.Quaternion;
-using Renderer = UnityEngine.Renderer;
-using RuntimeAnimatorController = UnityEngine.RuntimeAnimatorController;
-using Time = UnityEngine.Time;
-using Transform = UnityEngine.Transform;
-using Addressables = UnityEngine.AddressableAssets.Addressables;
-using Debug = UnityEngine.Debug;
-using Mathf = UnityEngine.Mathf;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Animations;
+using UnityEngine.Playables;
+using UnityEngine.ResourceManagement.AsyncOperations;
 using Object = UnityEngine.Object;
-using StringComparison = System.StringComparison;
 
 namespace BazaarCasino {
     /// <summary>Loads vanilla Hermit Crab assets from their pinned cache+bundle AssetIds.</summary>
     internal static class NativeHermitAssets {
         static bool started, reported;
-        static AsyncOperationHandle model;
-        static AsyncOperationHandleController controller;
-        static AsyncOperationHandleMaterial material;
+        static AsyncOperationHandle<GameObject> model;
+        static AsyncOperationHandle<RuntimeAnimatorController> controller;
+        static AsyncOperationHandle<Material> material;
 
         /// <summary>
         /// All three loads must succeed; before Warm the handles are default, so Ready stays false.
@@ -136,10 +110,10 @@ namespace BazaarCasino {
                 if (!clip) throw new InvalidOperationException("Native Hermit Crab clip missing: "+names[i]);
                 lengths[i]=clip.length; clips[i]=AnimationClipPlayable.Create(graph,clip);
                 clips[i].SetApplyFootIK(false); clips[i].SetApplyPlayableIK(false);
-                graph.Connect(clips[i],0,mixer,i); PlayableExtensions.SetInputWeight(mixer,i,0);
+                graph.Connect(clips[i],0,mixer,i); mixer.SetInputWeight(i,0);
             }
             var output=AnimationPlayableOutput.Create(graph,"Native Hermit Crab pose",animator);
-            PlayableOutputExtensions.SetSourcePlayable(output,mixer); graph.Play();
+            output.SetSourcePlayable(mixer); graph.Play();
         }
 
         internal void Sample(CrabMotion pose) {
@@ -150,13 +124,13 @@ namespace BazaarCasino {
             // shown applies at full weight.
             float blend=previous<0 ? 1 : Mathf.Clamp01((Time.unscaledTime-transition)/.08f);
             for (int i=0;i<clips.Length;i++)
-                PlayableExtensions.SetInputWeight(mixer,i, i==current ? blend : i==previous ? 1-blend : 0);
+                mixer.SetInputWeight(i, i==current ? blend : i==previous ? 1-blend : 0);
             // Running loops by taking the fractional part of progress; other phases map progress
             // straight onto clip length, so 0–1 spans the clip.
             double time=pose.phase==CrabMotionPhase.Run
                 ? pose.progress%1*lengths[index]
                 : pose.progress*lengths[index];
-            PlayableExtensions.SetTime(clips[index],time);
+            clips[index].SetTime(time);
             graph.Evaluate(0);
         }
 

@@ -37,7 +37,7 @@ public sealed class SharedBlackjack
   if (Find(id) != null) return true;
   if (phase != TablePhase.Betting || seats.Count >= Capacity) return false;
   // Lowest free slot; a free slot always exists because the seat count is below Capacity.
-  int slot = System.Linq.Enumerable.First(System.Linq.Enumerable.Range(0, Capacity), i => seats.All(s => s.slot != i));
+  int slot = Enumerable.Range(0, Capacity).First(i => seats.All(s => s.slot != i));
   seats.Add(new SharedSeat { id = id, name = name, slot = slot });
   return true;
  }
@@ -143,7 +143,7 @@ public sealed class SharedBlackjack
   // Each turn has 25 s; Tick makes the player stand when it runs out.
   turn = next.id; deadline = now + 25;
  }
- private int HandPayout(System.Collections.Generic.List<int> cards, int stake, bool naturalEligible, out string result)
+ private int HandPayout(List<int> cards, int stake, bool naturalEligible, out string result)
  {
   int value = Games.Value(cards), dealerValue = Games.Value(dealer); bool natural = naturalEligible && Games.Natural(cards);
   if (value > 21) { result = "Bust"; return 0; }
@@ -210,7 +210,7 @@ public sealed class SharedRoulette
  {
   if (Find(id) != null) return true;
   if (phase != TablePhase.Betting || seats.Count >= 8) return false;
-  seats.Add(new SharedSeat { id = id, name = name, slot = System.Linq.Enumerable.First(System.Linq.Enumerable.Range(0, 8), i => seats.All(s => s.slot != i)) });
+  seats.Add(new SharedSeat { id = id, name = name, slot = Enumerable.Range(0, 8).First(i => seats.All(s => s.slot != i)) });
   return true;
  }
  public bool CanBet(uint id) => phase == TablePhase.Betting && Find(id) != null;

@@ -202,7 +202,8 @@ internal sealed class WorldCaseMachine : MonoBehaviour, IInteractable {
         // about 0.155 grey.
         bg.color = new Color(rarity.r * .13f + .025f, rarity.g * .13f + .025f, rarity.b * .13f + .025f); bg.raycastTarget = false;
         RectTransform top = MachineCanvas.Rect(card, "Rarity"); MachineCanvas.Place(top, 0, .96f, 1, 1);
-        Image strip = top.gameObject.AddComponent<Image>(); strip.color = rarity; strip.raycastTarget = false;        RectTransform iconRect = MachineCanvas.Rect(card, "Item icon");
+        Image strip = top.gameObject.AddComponent<Image>(); strip.color = rarity; strip.raycastTarget = false;
+        RectTransform iconRect = MachineCanvas.Rect(card, "Item icon");
         Image icon = iconRect.gameObject.AddComponent<Image>();
         icon.preserveAspect = true; icon.raycastTarget = false;
         MachineCanvas.Place(icon.rectTransform, .10f, .23f, .90f, .92f);

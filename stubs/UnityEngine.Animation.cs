@@ -56,15 +56,15 @@ namespace UnityEngine.Playables {
     }
 
     public static class PlayableExtensions {
-        public static void SetInputWeight<U>(U playable, int inputIndex, float weight) where U : struct, IPlayable {
+        public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable {
             var h = playable.GetHandle(); if (inputIndex >= h.weights.Length) System.Array.Resize(ref h.weights, inputIndex + 1);
             h.weights[inputIndex] = weight;
         }
-        public static void SetTime<U>(U playable, double value) where U : struct, IPlayable => playable.GetHandle().time = value;
+        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => playable.GetHandle().time = value;
     }
 
     public static class PlayableOutputExtensions {
-        public static void SetSourcePlayable<U, V>(U output, V value) where U : struct, IPlayableOutput where V : struct, IPlayable { }
+        public static void SetSourcePlayable<U, V>(this U output, V value) where U : struct, IPlayableOutput where V : struct, IPlayable { }
     }
 }
 
