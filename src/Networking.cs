@@ -33,7 +33,7 @@ namespace BazaarCasino {
         }
     }
 
-    /// <summary>One NetworkUI table snapshot.</summary>
+    /// <summary>One table, slot or race snapshot, sent as JSON.</summary>
     internal sealed class TableReply : MessageBase {
         public string json;
         public override void Serialize(NetworkWriter w) { w.Write(json); }
